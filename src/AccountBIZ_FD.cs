@@ -454,6 +454,7 @@ namespace Business
                         _account.ADDTIME = DateTime.Now;
                         _account.EDITTIME = DateTime.Now;
                         _account.USERID = ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID);
+                        _account.BOOKCODE = FetchCurrBook().DICCODE;
                         ExecuteResult _result = _Callano_DbContext.Account.Insert(_account);
                         if (!_result.Success)
                         {
@@ -508,7 +509,7 @@ namespace Business
                     whereClause += "month(whentime)=" + Convert.ToInt32(month);
                 }
 
-                string sql = "select date_format(whentime, '%Y-%m-%d %h:%i') as 发生时间,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",bigtype,'SZ') as 记账大类,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",smalltype,'SZ') as 记账小类,convert(money/100,decimal(15,2)) as 发生金额,content2 as 备注 from account where " + whereClause + " and userid=" + SessionBIZ.FetchCurrUser().ID + " order by whentime asc";
+                string sql = "select date_format(whentime, '%Y-%m-%d %H:%i') as 发生时间,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",bigtype,'SZ') as 记账大类,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",smalltype,'SZ') as 记账小类,convert(money/100,decimal(15,2)) as 发生金额,content2 as 备注 from account where " + whereClause + " and userid=" + SessionBIZ.FetchCurrUser().ID + " order by whentime asc";
                 DataTable dt = _Callano_DbContext.Events.FetchDataTable(sql);
                 if (_excel.DataTableToExcel(dt, "记账", true) > 0)
                 {

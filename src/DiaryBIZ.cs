@@ -11,7 +11,7 @@ namespace Business
     /// </summary>
     public class DiaryBIZ
     {
-        public Fyy_DbContext _Fyy_DbContext = new Fyy_DbContext("fyydbconn");
+        public Callano_DbContext _Fyy_DbContext = new Callano_DbContext("fyydbconn");
         public DicBIZ _DicBIZ = new DicBIZ();
         public DocBIZ _DocBIZ = new DocBIZ();
         public SettingBIZ _SettingBIZ = new SettingBIZ();
@@ -661,11 +661,6 @@ namespace Business
                     i = 0;
                     foreach (DataRow dr in dt.Rows)
                     {
-                        if (i == 0)
-                        {
-                            i++;
-                            continue;
-                        }
                         //构建
                         DateTime DATE = Convert.ToDateTime(dr["日期"].ToString());
                         string CONTENT = dr["内容"].ToString();

@@ -1089,7 +1089,7 @@ namespace Business
         {
             Model.FileURL fileUrl = new Model.FileURL();
 
-            string savePath = context.Server.MapPath("~\\Affix\\file");
+            string savePath = context.Server.MapPath("~/Affix/file");
             if (!System.IO.Directory.Exists(savePath))
             {
                 System.IO.Directory.CreateDirectory(savePath);
@@ -1107,7 +1107,7 @@ namespace Business
             HttpPostedFile fileData = context.Request.Files[0];
             string extension = System.IO.Path.GetExtension(fileData.FileName);
             string fileName = string.Format("{0}{1}", System.IO.Path.GetFileNameWithoutExtension(fileData.FileName) + "_" + DateTime.Now.ToString("yyyyMMddhhmmssffff"), extension);
-            string fileFullName = string.Format("{0}\\{1}", savePath, fileName);
+            string fileFullName = string.Format("{0}/{1}", savePath, fileName);
 
             fileData.SaveAs(fileFullName);
             fileUrl.currname = fileName;
@@ -1131,7 +1131,7 @@ namespace Business
                             fileUrl.width = 350;
                             //生成小图
                             string smallName = System.IO.Path.GetFileNameWithoutExtension(fileData.FileName) + "_th" + extension;
-                            string smallPath = string.Format("{0}\\{1}", savePath, smallName);
+                            string smallPath = string.Format("{0}/{1}", savePath, smallName);
                             string error = Futil.ImageHelper.CreateThumbnailImage(fileFullName, smallPath, 350);
                             if (string.IsNullOrEmpty(error))
                             {
@@ -1213,7 +1213,7 @@ namespace Business
             {
                 return fileUrl;
             }
-            var currHost = context.Server.MapPath("~\\");
+            var currHost = context.Server.MapPath("~/");
             var fileList = new List<Model.PieceFile>();
             foreach (var item in fileInfo)
             {
@@ -1229,7 +1229,7 @@ namespace Business
 
             fileList = fileList.OrderBy(p => p.Index).ToList();
 
-            currHost = System.Web.HttpContext.Current.Server.MapPath("~\\");
+            currHost = System.Web.HttpContext.Current.Server.MapPath("~/");
 
             fileUrl.origname = System.IO.Path.GetFileName(extension);
             fileUrl.thuname = fileUrl.origname;
@@ -1239,7 +1239,7 @@ namespace Business
             fileUrl.ext = extExtension;
             var fileName = string.Format("{0}{1}", System.IO.Path.GetFileNameWithoutExtension(extension) + "_" + DateTime.Now.ToString("yyyyMMddhhmmssffff"), extExtension);
 
-            string fileFullName = string.Format("{0}\\{1}", currHost + "Affix\\file", fileName);
+            string fileFullName = string.Format("{0}/{1}", currHost + "Affix/file", fileName);
             FileMerge(context, fileList, fileFullName);
             fileUrl.currname = fileName;
             fileUrl.url = "/Affix/file/" + fileName;
@@ -1252,7 +1252,7 @@ namespace Business
                 if (fileUrl.width > 350)
                 {
                     string smallName = System.IO.Path.GetFileNameWithoutExtension(fileUrl.origname) + "_th" + extExtension;
-                    string smallPath = string.Format("{0}\\{1}", currHost + "Affix\\file", smallName);
+                    string smallPath = string.Format("{0}/{1}", currHost + "Affix/file", smallName);
                     string error = Futil.ImageHelper.CreateThumbnailImage(fileFullName, smallPath, 350);
                     if (string.IsNullOrEmpty(error))
                     {
@@ -1318,7 +1318,7 @@ namespace Business
             {
                 throw new Exception("文件列表为空");
             }
-            var path = context.Server.MapPath("~\\");
+            var path = context.Server.MapPath("~/");
             foreach (var f in files)
             {
                 if (!System.IO.File.Exists(ResolvePiecePath(path, f.FileName)))

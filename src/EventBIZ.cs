@@ -1220,9 +1220,8 @@ namespace Business
                     WHERE += " and ";
                     WHERE += "month(whentime)=" + Convert.ToInt32(MONTH);
                 }
-	            // fetchdic resolves type codes to names in the user's own dictionary. The %h
-	            // format gives a 12-hour hour with no AM/PM.
-	            string sql = @"select date_format(whentime, '%Y-%m-%d %h:%i') as 发生时间,content2 as 事件描述,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",bigtype,'SJ') as 事件大类,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",smalltype,'SJ') as 事件小类 from events where " + WHERE + " and userid=" + SessionBIZ.FetchCurrUser().ID + " order by whentime asc";
+	            // fetchdic resolves type codes to names in the user's own dictionary.
+	            string sql = @"select date_format(whentime, '%Y-%m-%d %H:%i') as 发生时间,content2 as 事件描述,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",bigtype,'SJ') as 事件大类,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",smalltype,'SJ') as 事件小类 from events where " + WHERE + " and bigtype>0 and userid=" + SessionBIZ.FetchCurrUser().ID + " order by whentime asc";
                 DataTable dt = _Callano_DbContext.Events.FetchDataTable(sql);
                 // The download is only sent when at least one row was written. Otherwise the
                 // response stays empty.

@@ -834,6 +834,7 @@ namespace Business
                     foreach (var p in datalist)
                     {
                         p.PID = excelPid;
+                        p.PLANGUID = System.Guid.NewGuid().ToString();
                         p.ADDTIME = DateTime.Now;
                         p.EDITTIME = DateTime.Now;
                         p.USERID = SessionBIZ.FetchCurrUser().ID.ToInt(); //用户id
@@ -902,7 +903,7 @@ namespace Business
                     where += " and ";
                 }
                 where += "userid=" + SessionBIZ.FetchCurrUser().ID;
-                var sql = "select planname as 计划名称,date_format(starttime, '%Y-%m-%d %h:%i') as 计划开始时间,date_format(endtime, '%Y-%m-%d %h:%i') as 计划结束时间,date_format(realstarttime, '%Y-%m-%d %h:%i') as 实际开始时间,date_format(realendtime, '%Y-%m-%d %h:%i') as 实际结束时间,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",PRIORIRY_CODE,'JHYXJ') as 优先级别,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",PLANSTATUS,'JHZT') as 计划状态,content2 as 计划内容 from plan where " + where + " order by starttime asc";
+                var sql = "select planname as 计划名称,date_format(starttime, '%Y-%m-%d %H:%i') as 计划开始时间,date_format(endtime, '%Y-%m-%d %H:%i') as 计划结束时间,date_format(realstarttime, '%Y-%m-%d %H:%i') as 实际开始时间,date_format(realendtime, '%Y-%m-%d %H:%i') as 实际结束时间,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",PRIORIRY_CODE,'JHYXJ') as 优先级别,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",PLANSTATUS,'JHZT') as 计划状态,content2 as 计划内容 from plan where " + where + " order by starttime asc";
                 var dt = _Callano_DbContext.Plan.FetchDataTable(sql);
 
                 if (excelhelper.DataTableToExcel(dt, "计划", true) > 0)

@@ -198,6 +198,7 @@ namespace Business
                 excresult = _Callano_DbContext.Users.Update(user);
                 if (!excresult.Success)
                     result.ErrorString = "02";
+                _DicBIZ.CreateDefaultDic(user);
             }
             else
             {

@@ -64,7 +64,7 @@ namespace Business
         public static Users FetchCurrUser( bool fromLogHttp )
         {
             Users users = new Users();
-            var cookieValue = HttpContext.Current.Request.Cookies["fyysoft_cookie"];
+            var cookieValue = HttpContext.Current.Request.Cookies["bralevan_cookie"];
 
             if (SessionUser != null)
             {
