@@ -1,4 +1,7 @@
+using System.IO.Compression;
 using System.Net;
+using System.Security;
+using System.Text;
 using System.Text.Json;
 
 namespace Backend.Tests;
@@ -50,5 +53,47 @@ public class Client
         var r = await Call(path, fields);
         Assert.True(r.GetProperty("Success").GetBoolean(), $"{path}: {r}");
         return r;
+    }
+
+    /// <summary>Posts a file as multipart form data (Request.Files[0]) with the fields.</summary>
+    public async Task<HttpResponseMessage> Upload(string path, string fileName, byte[] bytes, params (string, string)[] fields)
+    {
+        var form = new MultipartFormDataContent();
+        foreach (var f in fields) form.Add(new StringContent(f.Item2), f.Item1);
+        form.Add(new ByteArrayContent(bytes), "file", fileName);
+        return await _http.PostAsync(path + ".hnd", form);
+    }
+
+    /// <summary>Uploads a file and parses the JSON answer.</summary>
+    public async Task<JsonElement> UploadJson(string path, string fileName, byte[] bytes, params (string, string)[] fields)
+    {
+        var response = await Upload(path, fileName, bytes, fields);
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    /// <summary>A minimal .xlsx: one sheet, the first row the headers, every cell an inline string.</summary>
+    public static byte[] Xlsx(string[] headers, params string[][] rows)
+    {
+        var sheet = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?><worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>");
+        foreach (var row in rows.Prepend(headers))
+        {
+            sheet.Append("<row>");
+            foreach (var cell in row) sheet.Append("<c t=\"inlineStr\"><is><t>").Append(SecurityElement.Escape(cell)).Append("</t></is></c>");
+            sheet.Append("</row>");
+        }
+        sheet.Append("</sheetData></worksheet>");
+        var parts = new Dictionary<string, string>
+        {
+            ["[Content_Types].xml"] = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/></Types>",
+            ["_rels/.rels"] = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>",
+            ["xl/workbook.xml"] = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"Sheet1\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>",
+            ["xl/_rels/workbook.xml.rels"] = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>",
+            ["xl/worksheets/sheet1.xml"] = sheet.ToString(),
+        };
+        var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+            foreach (var p in parts)
+                using (var w = new StreamWriter(zip.CreateEntry(p.Key).Open())) w.Write(p.Value);
+        return ms.ToArray();
     }
 }
