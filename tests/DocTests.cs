@@ -151,12 +151,10 @@ public class DocTests
         byte[] pdf = await Download(await c.Post("DocBIZ/ExportPdfHND", ("content", html)), ".pdf");
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
         // The CJK font is embedded with Identity-H encoding, so the text is read back with poppler's pdftotext
-        // (scripts/setup.sh installs poppler-utils); without it only the header is checked.
+        // (scripts/setup.sh installs poppler-utils).
         string file = Path.GetTempFileName();
         File.WriteAllBytes(file, pdf);
-        Process p;
-        try { p = Process.Start(new ProcessStartInfo("pdftotext", $"-enc UTF-8 \"{file}\" -") { RedirectStandardOutput = true })!; }
-        catch (System.ComponentModel.Win32Exception) { File.Delete(file); return; }
+        var p = Process.Start(new ProcessStartInfo("pdftotext", $"-enc UTF-8 \"{file}\" -") { RedirectStandardOutput = true })!;
         string text = await p.StandardOutput.ReadToEndAsync();
         await p.WaitForExitAsync();
         File.Delete(file);
