@@ -1,4 +1,4 @@
--- Back end: MariaDB schema, stored functions and seed rows (GAPS.md §5).
+-- Back end: MariaDB schema, stored functions and seed rows.
 --
 -- Load into an EMPTY database created with utf8mb4, on a server started with
 -- lower_case_table_names=1 (before its data directory was created) and
@@ -9,7 +9,7 @@
 -- The file names no database; it works on the caller's. It is not re-runnable
 -- (CREATE TABLE / INSERT fail on a second load instead of touching data).
 --
--- Tables = the entities of GAPS.md §2.4, columns = their properties. Every table has
+-- Tables = the Model entities, columns = their properties. Every table has
 -- ID int AUTO_INCREMENT PRIMARY KEY; every other column is nullable.
 
 SET NAMES utf8mb4;
@@ -20,7 +20,7 @@ SET NAMES utf8mb4;
 ALTER DATABASE CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;
 
 -- ---------------------------------------------------------------------------------------
--- Tables (§5.2)
+-- Tables
 -- ---------------------------------------------------------------------------------------
 
 CREATE TABLE account (
@@ -282,7 +282,7 @@ CREATE TABLE accesslog (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_general_ci;
 
 -- ---------------------------------------------------------------------------------------
--- Stored functions (§5.3, as given)
+-- Stored functions
 -- ---------------------------------------------------------------------------------------
 
 DELIMITER $$
@@ -316,7 +316,7 @@ END$$
 DELIMITER ;
 
 -- ---------------------------------------------------------------------------------------
--- Seed rows (§5.4)
+-- Seed rows
 -- ---------------------------------------------------------------------------------------
 
 -- Dictionary types. ISCUSTOM = 1 exactly on the types that have USERID 0 template rows for

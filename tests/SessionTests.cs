@@ -19,7 +19,7 @@ public class SessionTests
         Assert.Equal("/login.html", r.Headers.Location?.OriginalString);
     }
 
-    // Mend 1: SessionBIZ reads the cookie the login sets, so a caller with no session is still served.
+    // SessionBIZ reads the cookie the login sets, so a caller with no session is still served.
     [Fact]
     public async Task The_login_cookie_alone_serves_its_user()
     {
