@@ -48,14 +48,14 @@ public class AccountTests
     public async Task Login_by_name_or_email_serves_the_user_and_wrong_password_is_refused()
     {
         var c = await Client.Register();
-        int id = await UserId(c);
+        int id = await c.UserId();
 
         var byName = new Client();
         await byName.Ok("PortalBIZ/LoginHND", ("YHM", c.LoginName), ("PWD", c.Password));
-        Assert.Equal(id, await UserId(byName));
+        Assert.Equal(id, await byName.UserId());
         var byMail = new Client();
         await byMail.Ok("PortalBIZ/LoginHND", ("YHM", Email(c)), ("PWD", c.Password));
-        Assert.Equal(id, await UserId(byMail));
+        Assert.Equal(id, await byMail.UserId());
 
         var wrong = new Client();
         var r = await wrong.Call("PortalBIZ/LoginHND", ("YHM", c.LoginName), ("PWD", "wrong_1"));
@@ -130,6 +130,4 @@ public class AccountTests
     static string Email(Client c) => c.LoginName.Replace("_", "") + "@t.cn";
 
     /// <summary>The user's ID, read from the account book copied to the user at registration.</summary>
-    static async Task<int> UserId(Client c) =>
-        (await c.Ok("DicBIZ/FetchDicList", ("DICTYPE", "account_book"))).GetProperty("Data")[0].GetProperty("USERID").GetInt32();
 }

@@ -7,7 +7,6 @@ namespace Backend.Tests;
 
 public class AffixTests
 {
-    static IEnumerable<JsonElement> Data(JsonElement r) => r.GetProperty("Data").EnumerateArray();
     static string Guid32() => Guid.NewGuid().ToString("N");
 
     /// <summary>An RGB PNG of the given size (a gradient), encoded by hand.</summary>

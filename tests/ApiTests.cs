@@ -13,11 +13,11 @@ public class ApiTests
     {
         var user = await Client.Register();
         var api = new Client();
-        Assert.Equal("请先登录！", Error(await api.Call("api/fetchlist")));
+        Assert.Equal("请先登录！", Err(await api.Call("api/fetchlist")));
 
         await api.Ok("api/login", ("YHM", user.LoginName), ("PWD", user.Password));
         Assert.NotNull(api.Cookies.GetCookies(Client.Base)["bralevan_cookie"]);
-        Assert.Equal("登录过频！请稍后再试~~", Error(await api.Call("api/login", ("YHM", user.LoginName), ("PWD", user.Password))));
+        Assert.Equal("登录过频！请稍后再试~~", Err(await api.Call("api/login", ("YHM", user.LoginName), ("PWD", user.Password))));
 
         string tag = "api" + Guid.NewGuid().ToString("N")[..8];
         var added = await api.Ok("api/addorupdate", ("JHMC", tag + "计划"), ("JHKSSJ", "2026-03-01 08:00"), ("JHJSSJ", "2026-03-05 18:00"),
@@ -71,9 +71,4 @@ public class ApiTests
 
     static Task Gap() => Task.Delay(5500);
 
-    static string Error(JsonElement r)
-    {
-        Assert.False(r.GetProperty("Success").GetBoolean());
-        return r.GetProperty("ErrorString").GetString();
-    }
 }

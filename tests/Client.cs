@@ -55,6 +55,20 @@ public class Client
         return r;
     }
 
+    /// <summary>The Data array of an answer.</summary>
+    public static IEnumerable<JsonElement> Data(JsonElement r) => r.GetProperty("Data").EnumerateArray();
+
+    /// <summary>The ErrorString of an answer that must have failed.</summary>
+    public static string Err(JsonElement r)
+    {
+        Assert.False(r.GetProperty("Success").GetBoolean(), r.ToString());
+        return r.GetProperty("ErrorString").GetString();
+    }
+
+    /// <summary>This user's ID, as it shows on the account book copied to each user at registration.</summary>
+    public async Task<int> UserId() =>
+        (await Ok("DicBIZ/FetchDicList", ("DICTYPE", "account_book"))).GetProperty("Data")[0].GetProperty("USERID").GetInt32();
+
     /// <summary>Posts a file as multipart form data (Request.Files[0]) with the fields.</summary>
     public async Task<HttpResponseMessage> Upload(string path, string fileName, byte[] bytes, params (string, string)[] fields)
     {

@@ -4,8 +4,6 @@ namespace Backend.Tests;
 
 public class DicTests
 {
-    static IEnumerable<JsonElement> Data(JsonElement r) => r.GetProperty("Data").EnumerateArray();
-    static string Err(JsonElement r) => r.GetProperty("ErrorString").GetString();
 
     static async Task<List<JsonElement>> List(Client c, string type, params (string, string)[] more) =>
         Data(await c.Ok("DicBIZ/FetchDicList", more.Prepend(("DICTYPE", type)).ToArray())).ToList();

@@ -7,7 +7,6 @@ namespace Backend.Tests;
 
 public class DocTests
 {
-    static IEnumerable<JsonElement> Data(JsonElement r) => r.GetProperty("Data").EnumerateArray();
 
     /// <summary>The code of the user's own document type (WJLX) of that name.</summary>
     static async Task<int> DocType(Client c, string name) =>

@@ -5,8 +5,6 @@ namespace Backend.Tests;
 
 public class PersonTests
 {
-    static IEnumerable<JsonElement> Data(JsonElement r) => r.GetProperty("Data").EnumerateArray();
-    static string Err(JsonElement r) => r.GetProperty("ErrorString").GetString();
 
     /// <summary>A user's code is the registration year followed by the user ID; the ID shows on the user's own categories.</summary>
     static async Task<string> UserCode(Client c) =>

@@ -5,7 +5,6 @@ namespace Backend.Tests;
 
 public class PortalTests
 {
-    static IEnumerable<JsonElement> Data(JsonElement r) => r.GetProperty("Data").EnumerateArray();
 
     static async Task Spend(Client c, string bigType, int smallType, string yuan, DateTime when, string book) =>
         await c.Ok("AccountBIZ/AddAccountHND", ("JZDL", bigType), ("JZXL", smallType.ToString()), ("FSSJ", when.ToString("yyyy-MM-dd HH:mm")),

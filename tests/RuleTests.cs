@@ -6,7 +6,6 @@ namespace Backend.Tests;
 /// <summary>The data-layer rules the jobs rest on, seen through the handlers.</summary>
 public class RuleTests
 {
-    static IEnumerable<JsonElement> Data(JsonElement r) => r.GetProperty("Data").EnumerateArray();
     static IEnumerable<int> Ids(JsonElement r) => Data(r).Select(d => d.GetProperty("ID").GetInt32());
 
     [Fact]

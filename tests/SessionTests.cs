@@ -29,7 +29,7 @@ public class SessionTests
 
         var other = new Client();
         other.Cookies.Add(Client.Base, new Cookie("bralevan_cookie", token.Value));
-        Assert.Equal(await UserId(c), await UserId(other));
+        Assert.Equal(await c.UserId(), await other.UserId());
     }
 
     [Theory]
@@ -42,6 +42,4 @@ public class SessionTests
         Assert.Equal(HttpStatusCode.NotFound, (await c.Post(path)).StatusCode);
     }
 
-    static async Task<int> UserId(Client c) =>
-        (await c.Ok("DicBIZ/FetchDicList", ("DICTYPE", "account_book"))).GetProperty("Data")[0].GetProperty("USERID").GetInt32();
 }

@@ -14,7 +14,7 @@ public class SharingTests
     {
         var a = await Client.Register();
         var b = await Client.Register();
-        int bId = await UserId(b);
+        int bId = await b.UserId();
         string tag = Tag();
         int[] ids = await AddFour(a, tag, "4", Grant(bId, 1));
 
@@ -28,7 +28,7 @@ public class SharingTests
             Assert.Equal("1", view.GetProperty("Reserve").GetString());
             Assert.Equal(ids[m], view.GetProperty("Data")[0].GetProperty("ID").GetInt32());
             // TYPE=1 opens for editing, which needs a write grant
-            Assert.Equal("无权访问！", Error(await b.Call(Views[m], ("ID", ids[m].ToString()), ("TYPE", "1"))));
+            Assert.Equal("无权访问！", Err(await b.Call(Views[m], ("ID", ids[m].ToString()), ("TYPE", "1"))));
 
             var own = await a.Ok(Views[m], ("ID", ids[m].ToString()));
             Assert.Equal("0", own.GetProperty("Reserve").GetString());
@@ -52,8 +52,8 @@ public class SharingTests
         {
             Assert.Empty(await List(b, m, tag));
             Assert.Equal(2, (await List(a, m, tag)).Count);
-            Assert.Equal("无权访问！", Error(await b.Call(Views[m], ("ID", mine[m].ToString()))));
-            Assert.Equal("无权访问！", Error(await b.Call(Views[m], ("ID", nobody[m].ToString()))));
+            Assert.Equal("无权访问！", Err(await b.Call(Views[m], ("ID", mine[m].ToString()))));
+            Assert.Equal("无权访问！", Err(await b.Call(Views[m], ("ID", nobody[m].ToString()))));
         }
     }
 
@@ -62,7 +62,7 @@ public class SharingTests
     {
         var a = await Client.Register();
         var b = await Client.Register();
-        int bId = await UserId(b);
+        int bId = await b.UserId();
         var diary = await a.Ok("DiaryBIZ/AddDiaryHND", ("DATE", "2026-03-02"), ("CONTENT", "共享"), ("AUTHTYPE", "4"), ("AUTH", Grant(bId, 1)));
         string id = diary.GetProperty("Data")[0].GetInt32().ToString();
 
@@ -75,7 +75,7 @@ public class SharingTests
         await a.Ok("DiaryBIZ/AddDiaryHND", ("ID", id), ("DATE", "2026-03-02"), ("CONTENT", "共享"), ("AFFIXGUID", ""),
             ("AUTHTYPE", "1"), ("AUTH", "[]"));
         Assert.Empty(Grantees(await a.Ok("DiaryBIZ/ViewDiaryHND", ("ID", id))));
-        Assert.Equal("无权访问！", Error(await b.Call("DiaryBIZ/ViewDiaryHND", ("ID", id))));
+        Assert.Equal("无权访问！", Err(await b.Call("DiaryBIZ/ViewDiaryHND", ("ID", id))));
     }
 
     static string Tag() => "sh" + Guid.NewGuid().ToString("N")[..10];
@@ -113,12 +113,5 @@ public class SharingTests
         return (m == 3 ? data[0].GetProperty("LIST") : data).EnumerateArray().ToList();
     }
 
-    static string Error(JsonElement r)
-    {
-        Assert.False(r.GetProperty("Success").GetBoolean());
-        return r.GetProperty("ErrorString").GetString();
-    }
 
-    static async Task<int> UserId(Client c) =>
-        (await c.Ok("DicBIZ/FetchDicList", ("DICTYPE", "account_book"))).GetProperty("Data")[0].GetProperty("USERID").GetInt32();
 }
