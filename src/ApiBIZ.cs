@@ -34,7 +34,7 @@ namespace Business
         /// <summary>新增或修改计划</summary>
         public void AddPlanHND(HttpContext context)
         {
-            if (CheckLogin(context))
+            if (CheckLogin())
             {
                 HttpHelper.ResponseJsonWrite(JsonHelper.SerializeObject(new PlanBIZ().AddPlan(context)));
                 EndRequest();
@@ -44,7 +44,7 @@ namespace Business
         /// <summary>计划列表</summary>
         public void FetchPlanHND(HttpContext context)
         {
-            if (CheckLogin(context))
+            if (CheckLogin())
             {
                 new PlanBIZ().FetchPlanList(context);
                 EndRequest();
@@ -69,10 +69,9 @@ namespace Business
         }
 
         /// <summary>登录 cookie 的令牌属于一个用户，否则拒绝</summary>
-        private bool CheckLogin(HttpContext context)
+        private bool CheckLogin()
         {
-            HttpCookie cookie = context.Request.Cookies["bralevan_cookie"];
-            if (cookie != null && SessionBIZ.FetchCurrUser(cookie.Value.Replace("'", "")).ID > 0)
+            if (SessionBIZ.FetchCurrUser(true).ID > 0)
             {
                 return true;
             }
