@@ -881,11 +881,11 @@ namespace Business
             if (hashtable == null)
             {
                 hashtable = new NHashtable();
-                if (!string.IsNullOrEmpty(keyword))
-                {
-                    sql += " and content2 like @keyword";
-                    hashtable.Add("@keyword", "%" + keyword + "%");
-                }
+            }
+            if (!string.IsNullOrEmpty(keyword))
+            {
+                sql += " and content2 like @keyword";
+                hashtable.Add("@keyword", "%" + keyword + "%");
             }
             sql = sql + " and (nojrsz is null or NOJRSZ=0)";
             DataTable dt = _Callano_DbContext.Account.FetchDataTable(sql, hashtable);

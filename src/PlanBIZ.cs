@@ -522,6 +522,7 @@ namespace Business
                 }
                 plan.PLANTYPE = plantype; //计划类型
                 plan.CONTENT = content; //计划内容
+                plan.CONTENT2 = BaseHelper.GetHtmlText(content);
                 plan.EDITTIME = DateTime.Now;
                 ExecuteResult r = new ExecuteResult();
                 if (plan.ID > 0)
@@ -903,6 +904,7 @@ namespace Business
                     where += " and ";
                 }
                 where += "userid=" + SessionBIZ.FetchCurrUser().ID;
+                where += " and (PLANSTATUS<>-100 or PLANSTATUS is null)";
                 var sql = "select planname as 计划名称,date_format(starttime, '%Y-%m-%d %H:%i') as 计划开始时间,date_format(endtime, '%Y-%m-%d %H:%i') as 计划结束时间,date_format(realstarttime, '%Y-%m-%d %H:%i') as 实际开始时间,date_format(realendtime, '%Y-%m-%d %H:%i') as 实际结束时间,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",PRIORIRY_CODE,'JHYXJ') as 优先级别,fetchdic(" + SessionBIZ.FetchCurrUser().ID + ",PLANSTATUS,'JHZT') as 计划状态,content2 as 计划内容 from plan where " + where + " order by starttime asc";
                 var dt = _Callano_DbContext.Plan.FetchDataTable(sql);
 

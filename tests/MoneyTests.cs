@@ -111,6 +111,10 @@ public class MoneyTests
         Assert.Equal(97450, all.GetProperty("NETINCOME").GetInt32());
 
         Assert.Equal(new[] { "五月工资" }, Contents(await List(c, ("KEYWORD", "1000"))));
+        var meals = await List(c, ("KEYWORD", "饭"));
+        Assert.Equal(new[] { "午饭" }, Contents(meals));
+        Assert.Equal(0, meals.GetProperty("INCOME").GetInt32());
+        Assert.Equal(2550, meals.GetProperty("EXPENSE").GetInt32());
         Assert.Equal(new[] { "打车报销" }, Contents(await List(c, ("KEYWORD", "打车"))));
         Assert.Equal(new[] { "午饭" }, Contents(await List(c, ("JZDL", "2"))));
         Assert.Equal(new[] { "午饭" }, Contents(await List(c, ("JZXL", "20|21"))));

@@ -207,7 +207,9 @@ public class PlanTests
     public async Task Export_names_priority_and_status_and_keeps_the_24_hour_time()
     {
         var c = await Client.Register();
-        await Add(c, "导出的计划", ("JHKSSJ", "2023-05-03 14:30"), ("JHJSSJ", "2023-05-05 18:00"), ("YXJ", "2"));
+        await Add(c, "导出的计划", ("JHKSSJ", "2023-05-03 14:30"), ("JHJSSJ", "2023-05-05 18:00"), ("YXJ", "2"),
+            ("CONTENT", WebUtility.UrlEncode("<p>导出的内容</p>")));
+        await c.Ok("PlanBIZ/DelPlanHND", ("ID", (await View(c, await Add(c, "删掉的计划"))).GetProperty("PLANGUID").GetString()));
 
         var response = await c.Post("PlanBIZ/PlanExportHND", ("YEAR", DateTime.Now.Year.ToString()));
         Assert.Contains(".xlsx", WebUtility.UrlDecode(string.Join(";", response.Content.Headers.GetValues("Content-Disposition"))));
@@ -215,7 +217,8 @@ public class PlanTests
         var text = new StringBuilder();
         foreach (var e in zip.Entries.Where(e => e.FullName.StartsWith("xl/")))
             text.Append(new StreamReader(e.Open()).ReadToEnd());
-        foreach (var s in new[] { "计划名称", "导出的计划", "2023-05-03 14:30", "2023-05-05 18:00", "重要不紧急", "未开始" })
+        foreach (var s in new[] { "计划名称", "导出的计划", "2023-05-03 14:30", "2023-05-05 18:00", "重要不紧急", "未开始", "导出的内容" })
             Assert.Contains(s, text.ToString());
+        Assert.DoesNotContain("删掉的计划", text.ToString());
     }
 }

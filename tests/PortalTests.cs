@@ -75,6 +75,11 @@ public class PortalTests
         Assert.Equal(4, r.GetProperty("Total").GetInt32());
         Assert.Equal(new[] { "人员", "文档", "计划", "记账" }, Data(r).Select(i => i.GetProperty("Module").GetString()).OrderBy(m => m, StringComparer.Ordinal));
 
+        // A plan is found by a word of its content, too.
+        await c.Ok("PlanBIZ/AddPlanHND", ("JHMC", "内容计划"), ("CONTENT", WebUtility.UrlEncode("<p>内容" + kw + "</p>")));
+        r = await c.Ok("PortalBIZ/SearchHND", ("KEYWORD", kw), ("MODULETYPE", "2"));
+        Assert.Equal(new[] { "内容" + kw, "计划" + kw }, Data(r).Select(i => i.GetProperty("Content").GetString()).OrderBy(t => t, StringComparer.Ordinal));
+
         r = await c.Ok("PortalBIZ/SearchHND", ("KEYWORD", kw), ("MODULETYPE", "5"));
         var doc = Data(r).Single();
         Assert.Equal("文档", doc.GetProperty("Module").GetString());
