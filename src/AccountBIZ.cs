@@ -28,7 +28,7 @@ namespace Business
             Result<IKey> _result = new Result<IKey>();
             try
             {
-                string sql = "select distinct 0 name,year(whentime) value from account where userid=" + SessionBIZ.FetchCurrUser().ID + " order by whentime desc";
+                string sql = "select distinct 0 name,year(whentime) value from account where userid=" + SessionBIZ.FetchCurrUser().ID + " order by value desc";
                 List<IKey> items = ModelConvertHelper<IKey>.ConvertToModel(_Callano_DbContext.Diary.FetchDataTable(sql)).ToList<IKey>();
 
                 _result.Data = items;
@@ -331,7 +331,7 @@ namespace Business
                             string whereClause = "(WHENTIME between @startdate and @enddate)";
                             pagedQuery.WhereClause = whereClause;
                             pagedQuery.ParamList.Add("startdate", Convert.ToDateTime(k1).ToString("yyyy-MM-dd") + " 00:00:00");
-                            pagedQuery.ParamList.Add("enddate", Convert.ToDateTime(k2).ToString("yyyy-MM-dd") + " 00:00:00");
+                            pagedQuery.ParamList.Add("enddate", Convert.ToDateTime(k2).ToString("yyyy-MM-dd") + " 23:59:59");
                         }
                         else
                         {
@@ -407,12 +407,18 @@ namespace Business
                     }
                     if (!string.IsNullOrEmpty(month))
                     {
-                        pagedQuery.WhereClause += " and ";
+                        if (!string.IsNullOrEmpty(pagedQuery.WhereClause))
+                        {
+                            pagedQuery.WhereClause += " and ";
+                        }
                         pagedQuery.WhereClause += "month(WHENTIME)=" + Convert.ToInt32(month);
                     }
                     if (!string.IsNullOrEmpty(day))
                     {
-                        pagedQuery.WhereClause += " and ";
+                        if (!string.IsNullOrEmpty(pagedQuery.WhereClause))
+                        {
+                            pagedQuery.WhereClause += " and ";
+                        }
                         pagedQuery.WhereClause += "day(WHENTIME)=" + Convert.ToInt32(day);
                     }
                 }

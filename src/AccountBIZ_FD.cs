@@ -176,7 +176,7 @@ namespace Business
                     {
                         _account.AUTHTYPE = Convert.ToInt32(authType);
                     }
-                    if (affixguid.Contains("_"))
+                    if (!string.IsNullOrEmpty(affixguid) && affixguid.Contains("_"))
                     {
                         _account.AFFIXGUID = affixguid.Replace("_", string.Empty);
                     }
@@ -434,7 +434,7 @@ namespace Business
                         }
 
                         account.MONEY = Convert.ToInt32(Convert.ToDecimal(money) * 100);
-                        account.BALANCE = CalcuBalance(ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID));
+                        account.BALANCE = accounts.Count > 0 ? accounts[accounts.Count - 1].BALANCE : CalcuBalance(ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID));
                         if (account.BIGTYPE == 1)
                         {
                             account.BALANCE = account.BALANCE + account.MONEY;
@@ -744,6 +744,11 @@ namespace Business
                 string endYear = context.Request["ENDYEAR"];
 
                 Result<AccountReportRow> result = AccountCount(countType, startYear, endYear);
+                if (!result.Success)
+                {
+                    context.Response.Write("对不起，导出异常：" + result.ErrorString);
+                    return;
+                }
 
                 DataTable dt = new DataTable();
                 dt.Columns.Add("年月", typeof(String));

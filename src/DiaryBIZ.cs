@@ -162,7 +162,7 @@ namespace Business
             {
                 System.Collections.Generic.List<Model.IKey> list = Futil.ModelConvertHelper <Model.IKey>.ConvertToModel(
                     _Fyy_DbContext.Diary.FetchDataTable(
-                    "select distinct 0 name,year(date) value from diary where userid=" +SessionBIZ.FetchCurrUser().ID+ " order by date desc")).ToList();
+                    "select distinct 0 name,year(date) value from diary where userid=" +SessionBIZ.FetchCurrUser().ID+ " order by value desc")).ToList();
                 
                 result.Data = list;
                 result.Success = true;
@@ -247,7 +247,7 @@ namespace Business
                 }
                 if (!string.IsNullOrEmpty(MONTH))
                 {
-                    query.WhereClause += " and ";
+                    if (!string.IsNullOrEmpty(query.WhereClause)) query.WhereClause += " and ";
                     query.WhereClause = query.WhereClause+ "month(DATE)=" + Convert.ToInt32(MONTH);
                 }
                 if (FW == "2")
@@ -438,6 +438,17 @@ namespace Business
                         result.ErrorString = "无此ID!";
                         return result;
                     }
+                    //非创建人仅在拥有修改权限时可更新
+                    if (Futil.ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID) != diary.USERID)
+                    {
+                        Model.Auth auth = _SettingBIZ.FetchAuth(1, Futil.ConvertExt.ToInt(diary.ID));
+                        if (diary.AUTHTYPE != 3 && (diary.AUTHTYPE == 1 || diary.AUTHTYPE == 2 || auth == null || auth.OPTYPE != 2))
+                        {
+                            result.Success = false;
+                            result.ErrorString = "无权访问！";
+                            return result;
+                        }
+                    }
                 }
                 
                 diary.DATE = Futil.ConvertHelper.stringToDateTime(DATE);
@@ -464,7 +475,7 @@ namespace Business
                         diary.AUTHTYPE = Convert.ToInt32(AUTHTYPE);
                     }
                     
-                    if (AFFIXGUID.Contains("_"))
+                    if (!string.IsNullOrEmpty(AFFIXGUID) && AFFIXGUID.Contains("_"))
                     {
                         diary.AFFIXGUID = AFFIXGUID.Replace("_", string.Empty);
                     }

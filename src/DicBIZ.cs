@@ -265,7 +265,7 @@ namespace Business
                     result.Data = FetchDicList(name);
                 }
 
-                if (!string.IsNullOrEmpty(keyword))
+                if (!string.IsNullOrEmpty(keyword) && result.Data != null)
                 {
                     // IndexOf here is case-sensitive. Every match is set to PID 0 so the left-hand
                     // tree shows the filtered results flat.
@@ -424,7 +424,7 @@ namespace Business
                     _Dic.DICORDER = Convert.ToInt32(dicorder);
                 }
                 _Dic.USERID = ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID);
-                _Dic.ADDTIME = DateTime.Now;
+                _Dic.ADDTIME = _Dic.ADDTIME ?? DateTime.Now;
                 _Dic.EDITTIME = DateTime.Now;
 
                 ExecuteResult executeResult = new ExecuteResult();

@@ -625,7 +625,7 @@ namespace Business
             Futil.Result<Model.IKey> result = new Futil.Result<Model.IKey>();
             try
             {
-                List<Model.IKey> list = Futil.ModelConvertHelper<IKey>.ConvertToModel(_Callano_DbContext.Diary.FetchDataTable("select distinct 0 name,year(addtime) value from affix where userid=" + SessionBIZ.FetchCurrUser().ID + " order by addtime desc")).ToList<IKey>();
+                List<Model.IKey> list = Futil.ModelConvertHelper<IKey>.ConvertToModel(_Callano_DbContext.Diary.FetchDataTable("select distinct 0 name,year(addtime) value from affix where userid=" + SessionBIZ.FetchCurrUser().ID + " order by value desc")).ToList<IKey>();
                 result.Data = list;
                 result.Success = true;
             }
@@ -768,6 +768,17 @@ namespace Business
                         result.ErrorString = "无此ID!";
                         return result;
                     }
+                    //非创建人仅在拥有修改权限时可更新
+                    if (Futil.ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID) != doc.USERID)
+                    {
+                        Model.Auth docAuth = _SettingBIZ.FetchAuth(5, Futil.ConvertExt.ToInt(doc.ID));
+                        if (doc.AUTHTYPE != 3 && (doc.AUTHTYPE == 1 || doc.AUTHTYPE == 2 || docAuth == null || docAuth.OPTYPE != 2))
+                        {
+                            result.Success = false;
+                            result.ErrorString = "无权访问！";
+                            return result;
+                        }
+                    }
                 }
 
                 doc.TITLE = title;
@@ -792,7 +803,7 @@ namespace Business
                     {
                         doc.AUTHTYPE = Convert.ToInt32(authtype);
                     }
-                    if (affixguid.Contains("_"))
+                    if (!string.IsNullOrEmpty(affixguid) && affixguid.Contains("_"))
                     {
                         doc.AFFIXGUID = affixguid.Replace("_", string.Empty);
                     }
@@ -1096,7 +1107,7 @@ namespace Business
             }
             if (context.Request.Files.Count == 0)
             {
-                System.IO.File.WriteAllText("D:\\bralevan_log.txt", "没有文件");
+                System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bralevan_log.txt"), "没有文件");
                 return fileUrl;
             }
 
@@ -1130,7 +1141,7 @@ namespace Business
                         {
                             fileUrl.width = 350;
                             //生成小图
-                            string smallName = System.IO.Path.GetFileNameWithoutExtension(fileData.FileName) + "_th" + extension;
+                            string smallName = System.IO.Path.GetFileNameWithoutExtension(fileName) + "_th" + extension;
                             string smallPath = string.Format("{0}/{1}", savePath, smallName);
                             string error = Futil.ImageHelper.CreateThumbnailImage(fileFullName, smallPath, 350);
                             if (string.IsNullOrEmpty(error))
@@ -1251,7 +1262,7 @@ namespace Business
                 //生成不超出350的像素图
                 if (fileUrl.width > 350)
                 {
-                    string smallName = System.IO.Path.GetFileNameWithoutExtension(fileUrl.origname) + "_th" + extExtension;
+                    string smallName = System.IO.Path.GetFileNameWithoutExtension(fileName) + "_th" + extExtension;
                     string smallPath = string.Format("{0}/{1}", currHost + "Affix/file", smallName);
                     string error = Futil.ImageHelper.CreateThumbnailImage(fileFullName, smallPath, 350);
                     if (string.IsNullOrEmpty(error))
@@ -1330,16 +1341,16 @@ namespace Business
             using (System.IO.FileStream newFile = new System.IO.FileStream(fullName, System.IO.FileMode.Create))
             {
                 int readLen = 0;
-                System.IO.FileStream fs;
                 for (int key = 0; key < files.Count; key++)
                 {
                     string itemPath = ResolvePiecePath(path, files[key].FileName);
-                    fs = new System.IO.FileStream(itemPath, System.IO.FileMode.Open);
-                    while ((readLen = fs.Read(bytes, 0, bytes.Length)) > 0)
+                    using (System.IO.FileStream fs = new System.IO.FileStream(itemPath, System.IO.FileMode.Open))
                     {
-                        newFile.Write(bytes, 0, readLen);
+                        while ((readLen = fs.Read(bytes, 0, bytes.Length)) > 0)
+                        {
+                            newFile.Write(bytes, 0, readLen);
+                        }
                     }
-                    fs.Close();
                     System.IO.File.Delete(itemPath);
                 }
             }

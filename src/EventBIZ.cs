@@ -36,7 +36,7 @@ namespace Business
             Result<IKey> result = new Result<IKey>();
             try
             {
-                string sql = "select distinct 0 name,year(whentime) value from events where bigtype>0 and userid=" + SessionBIZ.FetchCurrUser().ID + " order by whentime desc";
+                string sql = "select distinct 0 name,year(whentime) value from events where bigtype>0 and userid=" + SessionBIZ.FetchCurrUser().ID + " order by value desc";
                 DataTable dt = _Callano_DbContext.Events.FetchDataTable(sql);
                 List<IKey> _list = ModelConvertHelper<IKey>.ConvertToModel(dt).ToList();
                 result.Data = _list;
@@ -937,7 +937,7 @@ namespace Business
                     // On update, an attachment GUID is replaced only when the client marks it with
                     // "_". The marker is removed before saving, and an unmarked value leaves
                     // AFFIXGUID unchanged.
-                    if (affixGuid.Contains("_"))
+                    if (!string.IsNullOrEmpty(affixGuid) && affixGuid.Contains("_"))
                     {
                         _event.AFFIXGUID = affixGuid.Replace("_", string.Empty);
                     }

@@ -113,7 +113,7 @@ namespace Business
             }
             catch (Exception)
             {
-
+                throw;
             }
         }
             /// <summary>
@@ -129,17 +129,21 @@ namespace Business
             DateTime preVisitTime = DateTime.MinValue;
             var limit = true;
             string key = ip + "_" + apiCode;
-            if (_visitTimeDictionary.TryGetValue( key, out preVisitTime))
+            // Check and update under one lock, so simultaneous calls cannot all see the old time.
+            lock (_visitTimeDictionary)
             {
-                TimeSpan ts = DateTime.Now.Subtract(preVisitTime);
-                if (ts.TotalSeconds < 5)
+                if (_visitTimeDictionary.TryGetValue( key, out preVisitTime))
                 {
-                    limit = false;
-                }                    
+                    TimeSpan ts = DateTime.Now.Subtract(preVisitTime);
+                    if (ts.TotalSeconds < 5)
+                    {
+                        limit = false;
+                    }                    
+                }
+                // The time is stored even when the call is rejected. A caller retrying every 3 seconds
+                // is therefore refused every time, and must stay quiet for 5 seconds.
+                _visitTimeDictionary.AddOrUpdate(key, DateTime.Now, (k, oldValue) => DateTime.Now);
             }
-            // The time is stored even when the call is rejected. A caller retrying every 3 seconds
-            // is therefore refused every time, and must stay quiet for 5 seconds.
-            _visitTimeDictionary.AddOrUpdate(key, DateTime.Now, (k, oldValue) => DateTime.Now);
             return limit;
         }
         /// <summary>

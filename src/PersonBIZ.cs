@@ -286,7 +286,7 @@ namespace Business
             Result<IKey> result = new Result<IKey>();
             try
             {
-                List<IKey> _list = ModelConvertHelper<IKey>.ConvertToModel(_Callano_DbContext.Person.FetchDataTable("select distinct 0 name,year(addtime) value from person where userid=" + SessionBIZ.FetchCurrUser().ID + " order by addtime desc")).ToList();
+                List<IKey> _list = ModelConvertHelper<IKey>.ConvertToModel(_Callano_DbContext.Person.FetchDataTable("select distinct 0 name,year(addtime) value from person where userid=" + SessionBIZ.FetchCurrUser().ID + " order by value desc")).ToList();
                 result.Data = _list;
                 result.Success = true;
             }
@@ -956,8 +956,7 @@ namespace Business
                 {
                     _person.BIRTHDAY = Convert.ToDateTime(sr);
                 }
-                // A missing YHID makes Trim throw, and the catch returns the exception text.
-                _person.USERCODE = yhid.Trim();
+                _person.USERCODE = yhid?.Trim();
                 _person.INTRO = desc;
                 // STAR is 1 only for the exact string "true".
                 _person.STAR = star == "true" ? 1 : 0;
@@ -1051,21 +1050,21 @@ namespace Business
                         {
                             _person2.STATUS = -1;
                             er = _Callano_DbContext.Person.Update(_person2);
-                            if (er.Success)
+                        }
+                        if (er.Success)
+                        {
+                            //取消朋友关系
+                            Friend _friend = _Callano_DbContext.Friend.Fetch(new Friend() { USERID = _person.USERID, FRIENDID = _user.ID.ToInt() });
+                            if (_friend != null)
                             {
-                                //取消朋友关系
-                                Friend _friend = _Callano_DbContext.Friend.Fetch(new Friend() { USERID = _person.USERID, FRIENDID = _user.ID.ToInt() });
+                                er = _Callano_DbContext.Friend.Delete(_friend);
+                            }
+                            else
+                            {
+                                _friend = _Callano_DbContext.Friend.Fetch(new Friend() { USERID = _user.ID.ToInt(), FRIENDID = _person.USERID });
                                 if (_friend != null)
                                 {
                                     er = _Callano_DbContext.Friend.Delete(_friend);
-                                }
-                                else
-                                {
-                                    _friend = _Callano_DbContext.Friend.Fetch(new Friend() { USERID = _user.ID.ToInt(), FRIENDID = _person.USERID });
-                                    if (_friend != null)
-                                    {
-                                        er = _Callano_DbContext.Friend.Delete(_friend);
-                                    }
                                 }
                             }
                         }

@@ -117,7 +117,7 @@ namespace Business
             try
             {
                 StringBuilder sbSQL = new StringBuilder();
-                sbSQL.Append("select distinct 0 name,year(ifnull(starttime,addtime)) value from plan where userid=").Append(SessionBIZ.FetchCurrUser().ID).Append(" order by addtime desc");
+                sbSQL.Append("select distinct 0 name,year(ifnull(starttime,addtime)) value from plan where userid=").Append(SessionBIZ.FetchCurrUser().ID).Append(" order by value desc");
                 var t = ModelConvertHelper<IKey>.ConvertToModel(_Callano_DbContext.Plan.FetchDataTable(sbSQL.ToString())).ToList();
                 result.Data = t;
                 result.Success = true;
@@ -780,7 +780,7 @@ namespace Business
 
                         try
                         {
-                            p.REALSTARTTIME = Convert.ToDateTime(realstartTime);
+                            p.REALSTARTTIME = string.IsNullOrEmpty(realstartTime) ? (DateTime?)null : Convert.ToDateTime(realstartTime);
                         }
                         catch
                         {
@@ -791,7 +791,7 @@ namespace Business
 
                         try
                         {
-                            p.REALENDTIME = Convert.ToDateTime(realEndTime);
+                            p.REALENDTIME = string.IsNullOrEmpty(realEndTime) ? (DateTime?)null : Convert.ToDateTime(realEndTime);
                         }
                         catch
                         {
@@ -950,7 +950,8 @@ namespace Business
                 var lastDateStr = startDate.AddMonths(1).ToDateString("yyyy-MM-01");
 
                 sqlwhere += "((STR_TO_DATE(DATE_FORMAT(STARTTIME,'%Y-%m-%d'),'%Y-%m-%d')>=STR_TO_DATE('" + firstDateStr + "','%Y-%m-%d') and STR_TO_DATE(DATE_FORMAT(STARTTIME,'%Y-%m-%d'),'%Y-%m-%d')<STR_TO_DATE('" + lastDateStr + "','%Y-%m-%d'))";
-                sqlwhere += " or (STR_TO_DATE(DATE_FORMAT(ENDTIME,'%Y-%m-%d'),'%Y-%m-%d')>=STR_TO_DATE('" + firstDateStr + "','%Y-%m-%d') and STR_TO_DATE(DATE_FORMAT(ENDTIME,'%Y-%m-%d'),'%Y-%m-%d')<STR_TO_DATE('" + lastDateStr + "','%Y-%m-%d')))";
+                sqlwhere += " or (STR_TO_DATE(DATE_FORMAT(ENDTIME,'%Y-%m-%d'),'%Y-%m-%d')>=STR_TO_DATE('" + firstDateStr + "','%Y-%m-%d') and STR_TO_DATE(DATE_FORMAT(ENDTIME,'%Y-%m-%d'),'%Y-%m-%d')<STR_TO_DATE('" + lastDateStr + "','%Y-%m-%d'))";
+                sqlwhere += " or (STARTTIME<@firstdate and ENDTIME>=@lastdate))";
                 if (string.IsNullOrEmpty(pid))
                 {
                     pid = "0";
@@ -958,6 +959,8 @@ namespace Business
                 sqlwhere += " and PID=" + ConvertHelper.stringToInt(pid);
                 sqlwhere += " and PLANSTATUS>-100 and PLANSTATUS<>4";
                 NHashtable hashtable = new NHashtable();
+                hashtable.Add("firstdate", firstDateStr);
+                hashtable.Add("lastdate", lastDateStr);
                 if (!string.IsNullOrEmpty(keyword))
                 {
                     sqlwhere += " and (PLANNAME like @PLANNAME or CONTENT like @CONTENT)";
@@ -1039,7 +1042,7 @@ namespace Business
             {
                 return false;
             }
-            if (string.IsNullOrEmpty(ConvertExt.ToDateString(p.ENDTIME, "yyyy-MM-dd")))
+            if (string.IsNullOrEmpty(ConvertExt.ToDateString(p.ENDTIME ?? p.STARTTIME, "yyyy-MM-dd")))
             {
                 return false;
             }

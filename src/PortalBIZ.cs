@@ -16,6 +16,8 @@ namespace Business
 {
     public class PortalBIZ
     {
+        static System.Collections.Concurrent.ConcurrentDictionary<int, int> _wrongCodeCount = new System.Collections.Concurrent.ConcurrentDictionary<int, int>();
+
         public int GetPubMaxYear()
         {
             return 2022;
@@ -536,6 +538,13 @@ namespace Business
             user.ID = olduser.ID;
             if (string.IsNullOrEmpty(olduser.EMAILTESTCODE) || olduser.EMAILTESTCODE != user.EMAILTESTCODE)
             {
+                //验证码输错5次即作废，需重新发送
+                if (!string.IsNullOrEmpty(olduser.EMAILTESTCODE) && _wrongCodeCount.AddOrUpdate(olduser.ID, 1, (k, n) => n + 1) >= 5)
+                {
+                    _Callano_DbContext.Users.Update(new Users() { ID = olduser.ID, EMAILTESTCODE = "" });
+                    int n0;
+                    _wrongCodeCount.TryRemove(olduser.ID, out n0);
+                }
                 result.ErrorString = "验证码无效！";
                 result.Success = false;
                 return result;
@@ -1314,7 +1323,7 @@ namespace Business
                             money = money * 100;
                             foreach (Account item in _Callano_DbContext.Account.FetchList(new Account() { USERID = SessionBIZ.FetchCurrUser().ID.ToInt(), MONEY = money }))
                             {
-                                accountlist.Add(item);
+                                if (!accountlist.Any(a => a.ID == item.ID)) accountlist.Add(item);
                             }
                         }
                     }

@@ -54,7 +54,7 @@ namespace Business
         {
             var regTime = FetchCurrUser().ADDTIME.ToDateTime();
             // The registration day counts as day 1, so a user registered earlier today gets 1.
-            return (DateTime.Now - regTime).Days +1;
+            return (DateTime.Now.Date - regTime.Date).Days +1;
         }
 
         /// <summary>

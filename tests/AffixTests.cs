@@ -48,6 +48,8 @@ public class AffixTests
 
     static int PngWidth(byte[] png) => png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19];
 
+    static int PngHeight(byte[] png) => png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23];
+
     static async Task<byte[]> Down(Client c, int id)
     {
         var response = await c.Post("DocBIZ/AffixDownHND", ("ID", id.ToString()));
@@ -77,6 +79,11 @@ public class AffixTests
 
         var other = await Client.Register();
         Assert.Equal("无权下载！", Encoding.UTF8.GetString(await Down(other, id)));
+
+        // a stored page source comes back as it is, not run
+        byte[] page = Encoding.UTF8.GetBytes("<%@ Page Language=\"C#\" %>\n<p>页面源码</p>");
+        url = (await Attach(c, "page.aspx", page, guid)).GetProperty("url").GetString()!;
+        Assert.Equal(page, await (await c.Send(new HttpRequestMessage(HttpMethod.Get, url.TrimStart('/')))).Content.ReadAsByteArrayAsync());
     }
 
     [Fact]
@@ -88,12 +95,24 @@ public class AffixTests
         var f = await Attach(c, name + ".png", png, Guid32());
         Assert.Equal(1, f.GetProperty("isimg").GetInt32());
         Assert.Equal(350, f.GetProperty("width").GetInt32());
-        Assert.Equal(name + "_th.png", f.GetProperty("thuname").GetString());
-        Assert.Equal("/Affix/file/" + name + "_th.png", f.GetProperty("url").GetString());
+        string thuname = Path.GetFileNameWithoutExtension(f.GetProperty("currname").GetString()) + "_th.png";
+        Assert.Equal(thuname, f.GetProperty("thuname").GetString());
+        Assert.Equal("/Affix/file/" + thuname, f.GetProperty("url").GetString());
+        Task<byte[]> Get(JsonElement file) => c.Send(new HttpRequestMessage(HttpMethod.Get, file.GetProperty("url").GetString()!.TrimStart('/')))
+            .ContinueWith(r => r.Result.Content.ReadAsByteArrayAsync()).Unwrap();
 
-        byte[] thumb = await (await c.Send(new HttpRequestMessage(HttpMethod.Get, "Affix/file/" + name + "_th.png"))).Content.ReadAsByteArrayAsync();
+        byte[] thumb = await Get(f);
         Assert.Equal(350, PngWidth(thumb));
+        Assert.Equal(18, PngHeight(thumb));
         Assert.Equal(png, await Down(c, f.GetProperty("id").GetInt32()));
+
+        // another image of the same name, sent whole or in one piece, gets its own thumbnail
+        var again = await Attach(c, name + ".png", Png(700, 20), Guid32());
+        string piece = (await c.UploadJson("DocBIZ/UploadHND", "0_" + name + ".part", Png(1400, 20))).GetProperty("url").GetString()!;
+        var merged = await c.Call("DocBIZ/UploadOKHND", ("fnames", piece.TrimStart('/')), ("fullname", name + ".png"), ("affixguid", Guid32()), ("affixbizid", "5"));
+        Assert.Equal(10, PngHeight(await Get(again)));
+        Assert.Equal(5, PngHeight(await Get(merged)));
+        Assert.Equal(18, PngHeight(await Get(f)));
 
         var small = await Attach(c, "small" + Guid32() + ".png", Png(300, 10), Guid32());
         Assert.Equal(300, small.GetProperty("width").GetInt32());

@@ -84,6 +84,7 @@ public class DiaryTests
         Assert.Equal(new[] { "儿童节爬山", "爬山很累", "跨年烟花" }, await ListTexts(c));
         Assert.Equal(new[] { "儿童节爬山", "爬山很累" }, await ListTexts(c, ("KEYWORD", "爬山")));
         Assert.Equal(new[] { "爬山很累" }, await ListTexts(c, ("YEAR", "2023"), ("MONTH", "5")));
+        Assert.Equal(new[] { "爬山很累" }, await ListTexts(c, ("MONTH", "5")));
         var r = await c.Ok("DiaryBIZ/FetchDiaryList", ("KEYWORD", "烟花"));
         Assert.Equal(1, r.GetProperty("Total").GetInt32());
         Assert.Equal("测试", r.GetProperty("Data")[0].GetProperty("USERNAME").GetString());

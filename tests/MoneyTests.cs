@@ -111,6 +111,7 @@ public class MoneyTests
         Assert.Equal(97450, all.GetProperty("NETINCOME").GetInt32());
 
         Assert.Equal(new[] { "五月工资" }, Contents(await List(c, ("KEYWORD", "1000"))));
+        Assert.Equal(new[] { "午饭", "五月工资" }, Contents(await List(c, ("KEYWORD", "2023.05.01-2023.05.02"))));
         var meals = await List(c, ("KEYWORD", "饭"));
         Assert.Equal(new[] { "午饭" }, Contents(meals));
         Assert.Equal(0, meals.GetProperty("INCOME").GetInt32());
@@ -169,6 +170,8 @@ public class MoneyTests
         Assert.Equal(21, page1.GetProperty("Total").GetInt32());
         Assert.Equal(20, page1.GetProperty("Data")[0].GetProperty("LIST").GetArrayLength());
         Assert.Equal(21 * 150, page1.GetProperty("Data")[0].GetProperty("EXPENSE").GetInt32());
+        // each row's balance follows the one before it
+        Assert.Equal(-21 * 150, page1.GetProperty("Data")[0].GetProperty("LIST")[0].GetProperty("BALANCE").GetInt32());
         Assert.Equal(new[] { "饭1" }, Contents(await List(c, ("PAGEINDEX", "2"))));
     }
 

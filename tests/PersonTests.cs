@@ -36,7 +36,7 @@ public class PersonTests
     {
         var c = await Client.Register();
         Assert.Equal("请输入姓名!", Err(await c.Call("PersonBIZ/AddPeronHND", ("YHID", ""))));
-        Assert.False((await c.Call("PersonBIZ/AddPeronHND", ("XM", "无码"))).GetProperty("Success").GetBoolean());
+        Assert.True((await c.Call("PersonBIZ/AddPeronHND", ("XM", "无码"))).GetProperty("Success").GetBoolean());
         Assert.Equal("用户ID不存在!", Err(await c.Call("PersonBIZ/AddPeronHND", ("XM", "甲"), ("YHID", "1"))));
 
         int friend = await PersonType(c, "朋友");
@@ -152,6 +152,14 @@ public class PersonTests
         Assert.Equal(0, (await View(a, personC)).GetProperty("STATUS").GetInt32());
         Assert.Empty(await List(c));
         await a.Ok("PersonBIZ/JoinFriendHND", ("FRIEND_ID", codeC)); // a rejected request may be sent again
+
+        // deleting the person withdraws a request not yet answered
+        var d = await Client.Register();
+        int personD = await AddPerson(a, "丁方", ("YHID", await UserCode(d)));
+        request = Data(await a.Ok("PersonBIZ/JoinFriendHND", ("FRIEND_ID", await UserCode(d)))).Single().GetInt32().ToString();
+        await a.Ok("PersonBIZ/DelPersonHND", ("ID", personD.ToString()));
+        Assert.Equal("确认失败！04", Err(await d.Call("PersonBIZ/JoinFriendAckHND", ("BIZID", request), ("STATUS", "1"))));
+        Assert.Empty(await List(d));
     }
 
     [Fact]

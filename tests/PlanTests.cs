@@ -143,9 +143,10 @@ public class PlanTests
     {
         var c = await Client.Register();
         await Add(c, "a", ("JHKSSJ", "2021-03-01"));
+        await Task.Delay(1000);
         await Add(c, "b", ("JHKSSJ", "2019-03-01"));
         var years = (await c.Ok("PlanBIZ/FetchPlanYear")).GetProperty("Data").EnumerateArray().Select(y => y.GetProperty("value").GetInt32());
-        Assert.Equal(new[] { 2019, 2021 }, years.OrderBy(y => y));
+        Assert.Equal(new[] { 2021, 2019 }, years);
     }
 
     [Fact]
@@ -164,6 +165,14 @@ public class PlanTests
         Assert.True(Cell(3)[0].GetProperty("ISSHOW").GetBoolean());
         Assert.False(Cell(4)[0].GetProperty("ISSHOW").GetBoolean());
         Assert.Equal(1, Cell(4)[0].GetProperty("ROWINDEX").GetInt32());
+
+        // a plan covering the whole month, and one with a start but no end
+        int across = await Add(c, "跨月", ("JHKSSJ", "2023-03-20"), ("JHJSSJ", "2023-05-01"));
+        int startOnly = await Add(c, "只有开始", ("JHKSSJ", "2023-04-10"));
+        data = (await c.Ok("PlanBIZ/FetchPlanCld", ("YEAR", "2023"), ("MONTH", "4"))).GetProperty("Data");
+        Assert.All(Enumerable.Range(1, 30), d => Assert.Contains(across, Cell(d).Select(p => p.GetProperty("ID").GetInt32())));
+        Assert.Equal(new[] { across, startOnly }, Cell(10).Select(p => p.GetProperty("ID").GetInt32()).Order());
+        Assert.Single(Cell(11));
     }
 
     [Fact]
@@ -197,6 +206,11 @@ public class PlanTests
         Assert.Equal(3, p.GetProperty("WORKTIME").GetInt32());
         await c.Ok("PlanBIZ/DelPlanHND", ("ID", p.GetProperty("PLANGUID").GetString()));
         Assert.Empty(await Names(c));
+
+        // the actual times may be left empty
+        var noActual = Client.Xlsx(ImportHeaders, new[] { "未开工", "2023-05-01", "2023-05-02", "", "", "", "重要紧急", "进行中", "0", "" });
+        Assert.True((await c.UploadJson("PlanBIZ/ImportPlanHND", "p.xlsx", noActual)).GetProperty("Success").GetBoolean());
+        Assert.Equal(new[] { "未开工" }, await Names(c));
 
         var bad = Client.Xlsx(ImportHeaders, new[] { "坏的", "2023-05-01", "2023-05-02", "2023-05-01", "2023-05-02", "", "很急", "进行中", "1", "" });
         r = await c.UploadJson("PlanBIZ/ImportPlanHND", "p.xlsx", bad);

@@ -55,6 +55,11 @@ public class SharingTests
             Assert.Equal("无权访问！", Err(await b.Call(Views[m], ("ID", mine[m].ToString()))));
             Assert.Equal("无权访问！", Err(await b.Call(Views[m], ("ID", nobody[m].ToString()))));
         }
+        // nor can they be edited by others
+        Assert.Equal("无权访问！", Err(await b.Call("DiaryBIZ/AddDiaryHND", ("ID", mine[0].ToString()), ("DATE", "2026-03-01"), ("CONTENT", "改"), ("AFFIXGUID", ""))));
+        Assert.Equal("无权访问！", Err(await b.Call("DocBIZ/AddDocHND", ("ID", mine[1].ToString()), ("WDBT", "改"), ("CONTENT", "改"), ("AFFIXGUID", ""))));
+        Assert.Equal("日记" + tag, (await a.Ok(Views[0], ("ID", mine[0].ToString()))).GetProperty("Data")[0].GetProperty("CONTENT").GetString());
+        Assert.Equal("文档" + tag, (await a.Ok(Views[1], ("ID", mine[1].ToString()))).GetProperty("Data")[0].GetProperty("TITLE").GetString());
     }
 
     [Fact]
@@ -71,6 +76,8 @@ public class SharingTests
         var grantee = Assert.Single(Grantees(await a.Ok("DiaryBIZ/ViewDiaryHND", ("ID", id))));
         Assert.Equal(2, grantee.GetProperty("OPTYPE").GetInt32());
         Assert.Equal("2", (await b.Ok("DiaryBIZ/ViewDiaryHND", ("ID", id), ("TYPE", "1"))).GetProperty("Reserve").GetString());
+        await b.Ok("DiaryBIZ/AddDiaryHND", ("ID", id), ("DATE", "2026-03-02"), ("CONTENT", "乙改过"), ("AFFIXGUID", ""));
+        Assert.Equal("乙改过", (await a.Ok("DiaryBIZ/ViewDiaryHND", ("ID", id))).GetProperty("Data")[0].GetProperty("CONTENT").GetString());
 
         await a.Ok("DiaryBIZ/AddDiaryHND", ("ID", id), ("DATE", "2026-03-02"), ("CONTENT", "共享"), ("AFFIXGUID", ""),
             ("AUTHTYPE", "1"), ("AUTH", "[]"));
