@@ -57,6 +57,10 @@ public class AffixTests
         return await response.Content.ReadAsByteArrayAsync();
     }
 
+    /// <summary>A stored file's bytes, fetched by its url as a browser would.</summary>
+    static async Task<byte[]> Get(Client c, string url) =>
+        await (await c.Send(new HttpRequestMessage(HttpMethod.Get, url.TrimStart('/')))).Content.ReadAsByteArrayAsync();
+
     static async Task<JsonElement> Attach(Client c, string name, byte[] bytes, string guid, string bizid = "5") =>
         await c.UploadJson("DocBIZ/UploadHND", name, bytes, ("issmall", "1"), ("affixguid", guid), ("affixbizid", bizid));
 
@@ -75,7 +79,7 @@ public class AffixTests
         Assert.Equal("/Affix/file/" + f.GetProperty("currname").GetString(), url);
 
         Assert.Equal(bytes, await Down(c, id));
-        Assert.Equal(bytes, await (await c.Send(new HttpRequestMessage(HttpMethod.Get, url.TrimStart('/')))).Content.ReadAsByteArrayAsync());
+        Assert.Equal(bytes, await Get(c, url));
 
         var other = await Client.Register();
         Assert.Equal("无权下载！", Encoding.UTF8.GetString(await Down(other, id)));
@@ -83,7 +87,7 @@ public class AffixTests
         // a stored page source comes back as it is, not run
         byte[] page = Encoding.UTF8.GetBytes("<%@ Page Language=\"C#\" %>\n<p>页面源码</p>");
         url = (await Attach(c, "page.aspx", page, guid)).GetProperty("url").GetString()!;
-        Assert.Equal(page, await (await c.Send(new HttpRequestMessage(HttpMethod.Get, url.TrimStart('/')))).Content.ReadAsByteArrayAsync());
+        Assert.Equal(page, await Get(c, url));
     }
 
     [Fact]
@@ -98,10 +102,9 @@ public class AffixTests
         string thuname = Path.GetFileNameWithoutExtension(f.GetProperty("currname").GetString()) + "_th.png";
         Assert.Equal(thuname, f.GetProperty("thuname").GetString());
         Assert.Equal("/Affix/file/" + thuname, f.GetProperty("url").GetString());
-        Task<byte[]> Get(JsonElement file) => c.Send(new HttpRequestMessage(HttpMethod.Get, file.GetProperty("url").GetString()!.TrimStart('/')))
-            .ContinueWith(r => r.Result.Content.ReadAsByteArrayAsync()).Unwrap();
+        Task<byte[]> Thumb(JsonElement file) => Get(c, file.GetProperty("url").GetString()!);
 
-        byte[] thumb = await Get(f);
+        byte[] thumb = await Thumb(f);
         Assert.Equal(350, PngWidth(thumb));
         Assert.Equal(18, PngHeight(thumb));
         Assert.Equal(png, await Down(c, f.GetProperty("id").GetInt32()));
@@ -110,9 +113,9 @@ public class AffixTests
         var again = await Attach(c, name + ".png", Png(700, 20), Guid32());
         string piece = (await c.UploadJson("DocBIZ/UploadHND", "0_" + name + ".part", Png(1400, 20))).GetProperty("url").GetString()!;
         var merged = await c.Call("DocBIZ/UploadOKHND", ("fnames", piece.TrimStart('/')), ("fullname", name + ".png"), ("affixguid", Guid32()), ("affixbizid", "5"));
-        Assert.Equal(10, PngHeight(await Get(again)));
-        Assert.Equal(5, PngHeight(await Get(merged)));
-        Assert.Equal(18, PngHeight(await Get(f)));
+        Assert.Equal(10, PngHeight(await Thumb(again)));
+        Assert.Equal(5, PngHeight(await Thumb(merged)));
+        Assert.Equal(18, PngHeight(await Thumb(f)));
 
         var small = await Attach(c, "small" + Guid32() + ".png", Png(300, 10), Guid32());
         Assert.Equal(300, small.GetProperty("width").GetInt32());
