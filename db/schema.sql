@@ -368,13 +368,13 @@ INSERT INTO dic (ID, PID, DICTYPEID, DICTYPEGUID, DICCODE, DICNAME, DICSTATUS, D
   (12, 0, 6, 'c1e9e883-95f6-4f68-a787-dac377cb5d0c', 4, '不重要不紧急', 1, 4, 0, 1, 0, NOW(), NOW());
 
 -- SZ tops, system, fixed IDs: charts filter PID=14 / PID=15 (AccountBIZ.cs:834,838,
--- PortalBIZ.cs:978); AccountCount finds them by name (AccountBIZ_FD.cs:548-552);
+-- PortalBIZ.cs:978); AccountCount finds them by name (AccountBIZ.EditAndReports.cs:548-552);
 -- BIGTYPE 1 income / 2 expense (AccountBIZ.cs:912-913, PortalBIZ.cs:977).
 -- SZ children, templates: PID kept at 14/15 by CreateDefaultDic (the ISSYS 1 parent is not
 -- copied, so child PID = ConvertExt.ToInt(dic.ID) = 14/15); DICCODE = own ID: positive,
 -- never 1 or 2, unique (AccountCount's Sm_<DICCODE> columns, fetchdic by code alone).
 -- Names are unique across all SZ rows: FetchDicVal("SZ", name) looks a name up among
--- tops and children alike (AccountBIZ_FD.cs:397,405).
+-- tops and children alike (AccountBIZ.EditAndReports.cs:397,405).
 INSERT INTO dic (ID, PID, DICTYPEID, DICTYPEGUID, DICCODE, DICNAME, DICSTATUS, DICORDER, ISSTAR, ISSYS, USERID, ADDTIME, EDITTIME) VALUES
   (14,  0, 1, '85c01804-25ee-4166-ac3a-68695a3517e7',  1, '收入',     1, 1, 0, 1, 0, NOW(), NOW()),
   (15,  0, 1, '85c01804-25ee-4166-ac3a-68695a3517e7',  2, '支出',     1, 2, 0, 1, 0, NOW(), NOW()),

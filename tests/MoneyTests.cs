@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace Backend.Tests;
 
-/// <summary>Money entries (AccountBIZ.cs, AccountBIZ_FD.cs): entries, list and totals, charts, import/export, reports.</summary>
+/// <summary>Money entries (AccountBIZ.cs, AccountBIZ.EditAndReports.cs): entries, list and totals, charts, import/export, reports.</summary>
 public class MoneyTests
 {
     static readonly string[] ImportHeaders = { "发生时间", "记账大类", "记账小类", "发生金额", "备注" };
