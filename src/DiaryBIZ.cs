@@ -82,17 +82,17 @@ namespace Business
 
                     if (diary.USERID != SessionBIZ.FetchCurrUser().ID)
                     {
-                        if (diary.AUTHTYPE == 1)
+                        if (diary.AUTHTYPE == (int)AuthType.Self)
                         {
                             result.Success = false;
                             result.ErrorString = "无权访问！";
                             return result;
                         }
-                        else if (diary.AUTHTYPE == 2)
+                        else if (diary.AUTHTYPE == (int)AuthType.Publication)
                         {
                             result.Reserve = "1"; //权限
                         }
-                        else if (diary.AUTHTYPE == 3)
+                        else if (diary.AUTHTYPE == (int)AuthType.Spec)
                         {
                             result.Reserve = "2"; //权限
                         }
@@ -303,17 +303,17 @@ namespace Business
                     }
                     else
                     {
-                        if (exdiary.AUTHTYPE == 1)
+                        if (exdiary.AUTHTYPE == (int)AuthType.Self)
                         {
-                            exdiary.OPTYPE = -1;
+                            exdiary.OPTYPE = (int)OpType.None;
                         }
-                        else if (exdiary.AUTHTYPE == 2)
+                        else if (exdiary.AUTHTYPE == (int)AuthType.Publication)
                         {
-                            exdiary.OPTYPE = 1;
+                            exdiary.OPTYPE = (int)OpType.R;
                         }
-                        else if (exdiary.AUTHTYPE == 3)
+                        else if (exdiary.AUTHTYPE == (int)AuthType.Spec)
                         {
-                            exdiary.OPTYPE = 2;
+                            exdiary.OPTYPE = (int)OpType.W;
                         }
                         //单独权限设置
                         else
@@ -442,7 +442,7 @@ namespace Business
                     if (Futil.ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID) != diary.USERID)
                     {
                         Model.Auth auth = _SettingBIZ.FetchAuth(1, Futil.ConvertExt.ToInt(diary.ID));
-                        if (diary.AUTHTYPE != 3 && (diary.AUTHTYPE == 1 || diary.AUTHTYPE == 2 || auth == null || auth.OPTYPE != 2))
+                        if (diary.AUTHTYPE != (int)AuthType.Spec && (diary.AUTHTYPE == (int)AuthType.Self || diary.AUTHTYPE == (int)AuthType.Publication || auth == null || auth.OPTYPE != (int)ViewType.Writeable))
                         {
                             result.Success = false;
                             result.ErrorString = "无权访问！";

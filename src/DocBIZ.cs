@@ -105,17 +105,17 @@ namespace Business
                     }
                     if (doc.USERID != Futil.ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID))
                     {
-                        if (doc.AUTHTYPE == 1)
+                        if (doc.AUTHTYPE == (int)AuthType.Self)
                         {
                             result.Success = false;
                             result.ErrorString = "无权访问！";
                             return result;
                         }
-                        else if (doc.AUTHTYPE == 2)
+                        else if (doc.AUTHTYPE == (int)AuthType.Publication)
                         {
                             result.Reserve = "1";
                         }
-                        else if (doc.AUTHTYPE == 3)
+                        else if (doc.AUTHTYPE == (int)AuthType.Spec)
                         {
                             result.Reserve = "2";
                         }
@@ -451,17 +451,17 @@ namespace Business
                     }
                     else
                     {
-                        if (docEx.AUTHTYPE == 1)
+                        if (docEx.AUTHTYPE == (int)AuthType.Self)
                         {
-                            docEx.OPTYPE = -1;
+                            docEx.OPTYPE = (int)OpType.None;
                         }
-                        else if (docEx.AUTHTYPE == 2)
+                        else if (docEx.AUTHTYPE == (int)AuthType.Publication)
                         {
-                            docEx.OPTYPE = 1;
+                            docEx.OPTYPE = (int)OpType.R;
                         }
-                        else if (docEx.AUTHTYPE == 3)
+                        else if (docEx.AUTHTYPE == (int)AuthType.Spec)
                         {
-                            docEx.OPTYPE = 2;
+                            docEx.OPTYPE = (int)OpType.W;
                         }
                         else
                         {
@@ -772,7 +772,7 @@ namespace Business
                     if (Futil.ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID) != doc.USERID)
                     {
                         Model.Auth docAuth = _SettingBIZ.FetchAuth(5, Futil.ConvertExt.ToInt(doc.ID));
-                        if (doc.AUTHTYPE != 3 && (doc.AUTHTYPE == 1 || doc.AUTHTYPE == 2 || docAuth == null || docAuth.OPTYPE != 2))
+                        if (doc.AUTHTYPE != (int)AuthType.Spec && (doc.AUTHTYPE == (int)AuthType.Self || doc.AUTHTYPE == (int)AuthType.Publication || docAuth == null || docAuth.OPTYPE != (int)ViewType.Writeable))
                         {
                             result.Success = false;
                             result.ErrorString = "无权访问！";

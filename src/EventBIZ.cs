@@ -125,17 +125,17 @@ namespace Business
                     {
                         // AUTHTYPE 1 means private, 2 means read only for everyone, 3 means
                         // writable by everyone, and any other value means a custom list per user.
-                        if (search.AUTHTYPE == 1)
+                        if (search.AUTHTYPE == (int)AuthType.Self)
                         {
                             result.Success = false;
                             result.ErrorString = "无权访问！";
                             return result;
                         }
-                        else if (search.AUTHTYPE == 2)
+                        else if (search.AUTHTYPE == (int)AuthType.Publication)
                         {
                             result.Reserve = "1";
                         }
-                        else if (search.AUTHTYPE == 3)
+                        else if (search.AUTHTYPE == (int)AuthType.Spec)
                         {
                             result.Reserve = "2";
                         }
@@ -539,17 +539,17 @@ namespace Business
                     {
                         eventEx.OPTYPE = 0;
                     }
-                    else if (eventEx.AUTHTYPE == 1)
+                    else if (eventEx.AUTHTYPE == (int)AuthType.Self)
                     {
-                        eventEx.OPTYPE = -1;
+                        eventEx.OPTYPE = (int)OpType.None;
                     }
-                    else if (eventEx.AUTHTYPE == 2)
+                    else if (eventEx.AUTHTYPE == (int)AuthType.Publication)
                     {
-                        eventEx.OPTYPE = 1;
+                        eventEx.OPTYPE = (int)OpType.R;
                     }
-                    else if (eventEx.AUTHTYPE == 3)
+                    else if (eventEx.AUTHTYPE == (int)AuthType.Spec)
                     {
-                        eventEx.OPTYPE = 2;
+                        eventEx.OPTYPE = (int)OpType.W;
                     }
                     else
                     {
@@ -865,11 +865,11 @@ namespace Business
                     if (SessionBIZ.FetchCurrUser().ID.ToInt() != _event.USERID)
                     {
                         //非创建人仅在拥有修改权限时可更新
-                        bool _writable = _event.AUTHTYPE == 3;
-                        if (!_writable && _event.AUTHTYPE != 1 && _event.AUTHTYPE != 2)
+                        bool _writable = _event.AUTHTYPE == (int)AuthType.Spec;
+                        if (!_writable && _event.AUTHTYPE != (int)AuthType.Self && _event.AUTHTYPE != (int)AuthType.Publication)
                         {
                             Auth _Auth = _SettingBIZ.FetchAuth(3, _event.ID.ToInt());
-                            _writable = _SettingBIZ.IS_Data_Viewable(3, _event.ID.ToInt()) && _Auth != null && _Auth.OPTYPE.ToInt() == 2;
+                            _writable = _SettingBIZ.IS_Data_Viewable(3, _event.ID.ToInt()) && _Auth != null && _Auth.OPTYPE.ToInt() == (int)ViewType.Writeable;
                         }
                         if (!_writable)
                         {
