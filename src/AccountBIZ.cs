@@ -652,7 +652,6 @@ namespace Business
             string year = context.Request["YEAR"];
             string month = context.Request["MONTH"];
             string day = context.Request["DAY"];
-            var pageIndex = context.Request["PAGEINDEX"];
             string keyword = context.Request["KEYWORD"];
             string bigType = context.Request["JZDL"];
             string smallType = context.Request["JZXL"];
@@ -662,8 +661,6 @@ namespace Business
             var memID = context.Request["MEMID"];
             var gLRYID = context.Request["GLRYID"];
             var fw = context.Request["FW"];
-            var orderBy = context.Request["ORDERBY"];
-            var orderType = context.Request["ORDERTYPE"];
 
             if (!string.IsNullOrEmpty(gLRYID))
             {
@@ -879,8 +876,7 @@ namespace Business
         /// </summary>
         public int Sum(int bigtype, int smalltype, string keyword, string whereClause, int userID, NHashtable hashtable = null)
         {
-            string sql = "";
-            sql = "select Sum(MONEY) from Account where " + (bigtype > 0 ? "BIGTYPE=" + bigtype : "1=1");
+            string sql = "select Sum(MONEY) from Account where " + (bigtype > 0 ? "BIGTYPE=" + bigtype : "1=1");
             sql += smalltype > 0 ? " and SMALLTYPE=" + smalltype : "";
             sql += string.IsNullOrEmpty(whereClause) ? "" : " and " + whereClause;
             sql += userID == -1 ? "" : " and USERID=" + userID;
@@ -912,9 +908,8 @@ namespace Business
         /// </summary>
         public int CalcuBalance(int userID)
         {
-            string sql = string.Empty;
             var currBook = FetchCurrBook();
-            sql = " BOOKCODE=" + currBook.DICCODE;
+            string sql = " BOOKCODE=" + currBook.DICCODE;
             int _in = Sum(1, 0, string.Empty, sql, userID);
             int _out = Sum(2, 0, string.Empty, sql, userID);
 

@@ -38,7 +38,7 @@ namespace Business
             string ID = context.Request["ID"];
             string TYPE = context.Request["TYPE"];
             string DATE = context.Request["DATE"];
-            Model.Diary diary = new Model.Diary();
+            Model.Diary diary;
             Model.Diary cond_diary = new Model.Diary();
             try
             {
@@ -669,7 +669,6 @@ namespace Business
                     }
 
                     //写入库
-                    i = 0;
                     foreach (DataRow dr in dt.Rows)
                     {
                         //构建
@@ -691,7 +690,6 @@ namespace Business
                             result.ErrorString = res.ResultString;
                             return result;
                         }
-                        i++;
                     }
 
                     result.Success = true;
@@ -749,7 +747,7 @@ namespace Business
 
                 System.Data.DataTable dt = _Fyy_DbContext.Diary.FetchDataTable(sql,param);
 
-                string html = string.Empty; ;
+                string html = string.Empty;
                 foreach (System.Data.DataRow dr in dt.Rows)
                 {
                     html += dr["日期"] + "<br/>";

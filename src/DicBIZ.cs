@@ -32,45 +32,33 @@ namespace Business
 
         public Dic FetchDic(string dictypeCODE, string dicname)
         {
-            Dic _Dic = new Dic();
-            _Dic = FetchDicList(dictypeCODE).Where(p => p.DICNAME == dicname).FirstOrDefault();
-            return _Dic;
+            return FetchDicList(dictypeCODE).Where(p => p.DICNAME == dicname).FirstOrDefault();
         }
 
         public Dic FetchDic(string dictypeCODE, int diccode)
         {
-            Dic _Dic = new Dic();
-            _Dic = FetchDicList(dictypeCODE).Where(p => p.DICCODE == diccode).FirstOrDefault();
-            return _Dic;
+            return FetchDicList(dictypeCODE).Where(p => p.DICCODE == diccode).FirstOrDefault();
         }
 
         public Dic FetchDic(string dictypeCODE, int pid, int diccode)
         {
-            Dic _Dic = new Dic();
-            _Dic = FetchDicList(dictypeCODE).Where(p => p.DICCODE == diccode && p.PID == pid).FirstOrDefault();
-            return _Dic;
+            return FetchDicList(dictypeCODE).Where(p => p.DICCODE == diccode && p.PID == pid).FirstOrDefault();
         }
 
         public Dic FetchDic(int userid, string dictypeCODE, int pid, int diccode)
         {
-            Dic _Dic = new Dic();
-            List<Dic> _dicList = new List<Dic>();
             // Unlike the list query, the dictype subquery uses limit 1, so only the first dictype
             // with this code is used.
             string sql = @"select * from dic where dictypeid=(select id from dictype where dictype_code='" + EscapeSql(dictypeCODE) + "' limit 1)";
             sql += " and diccode=" + diccode + " and pid=" + pid;
             sql += " and (userid=" + userid + " or issys=1)";
 
-            _Dic = _Callano_DbContext.Dic.Fetch(sql);
-
-            return _Dic;
+            return _Callano_DbContext.Dic.Fetch(sql);
         }
 
         public Dic FetchDic(int userid, string dictypeCODE, int diccode)
         {
-            Dic _Dic = new Dic();
-            _Dic = FetchDicList(userid, dictypeCODE, string.Empty).Where(p => p.DICCODE == diccode).FirstOrDefault();
-            return _Dic;
+            return FetchDicList(userid, dictypeCODE, string.Empty).Where(p => p.DICCODE == diccode).FirstOrDefault();
         }
 
         public List<Dic> FetchDicList(string dictypeCODE)
@@ -94,8 +82,6 @@ namespace Business
         /// </summary>
         public List<Dic> FetchDicList(int userid, string dictypeCODE, string where)
         {
-            List<Dic> _diclist = new List<Dic>();
-
             string sql = @"select * from dic where dictypeid=(select id from dictype where dictype_code='" + EscapeSql(dictypeCODE) + "')";
             // The caller's where fragment is appended to the SQL as raw text; only dictypeCODE is
             // quoted through EscapeSql.
@@ -113,9 +99,7 @@ namespace Business
                 sql += " and (userid=" + userid + " or issys=1) order by dicorder asc";
             }
 
-            _diclist = _Callano_DbContext.Dic.FetchList(sql);
-
-            return _diclist;
+            return _Callano_DbContext.Dic.FetchList(sql);
         }
 
         /// <summary>
@@ -145,7 +129,6 @@ namespace Business
         /// </summary>
         public List<Dic> FetchDicListByOne(Dic dic)
         {
-            List<Dic> _dicList = new List<Dic>();
             // Only teams owned by the same user as the given node are loaded, so the walk never
             // leaves that user's tree.
             List<Dic> teamDicList = _Callano_DbContext.Dic.FetchList("select * from dic where dictypeid=(select id from dictype where dictype_code='TEAM') and userid=" + dic.USERID);
@@ -508,8 +491,8 @@ namespace Business
                     return result;
                 }
 
-                int facility_id = ConvertHelper.stringToInt(id);
-                Dic _Dic = _Callano_DbContext.Dic.Fetch(facility_id);
+                int dicid = ConvertHelper.stringToInt(id);
+                Dic _Dic = _Callano_DbContext.Dic.Fetch(dicid);
 
                 if (_Dic == null)
                 {
@@ -556,8 +539,8 @@ namespace Business
                     return result;
                 }
 
-                int facility_id = ConvertHelper.stringToInt(id);
-                Dic _Dic = _Callano_DbContext.Dic.Fetch(facility_id);
+                int dicid = ConvertHelper.stringToInt(id);
+                Dic _Dic = _Callano_DbContext.Dic.Fetch(dicid);
 
                 if (_Dic == null)
                 {
@@ -593,7 +576,7 @@ namespace Business
                     }
                 }
 
-                ExecuteResult executeResult = _Callano_DbContext.Dic.Delete(facility_id);
+                ExecuteResult executeResult = _Callano_DbContext.Dic.Delete(dicid);
                 result.Success = executeResult.Success;
                 result.ErrorString = executeResult.ResultString;
             }
@@ -612,11 +595,10 @@ namespace Business
         public ExecuteResult CreateDefaultDic(Users user)
         {
             ExecuteResult er = new ExecuteResult();
-            List<Dic> _Dic_List = new List<Dic>();
             // Templates are rows with userid 0 under dictypes marked ISCUSTOM=1; each new user
             // receives copies of them.
             string sql = "select * from dic where dictypeid in (select id from dictype where ISCUSTOM=1) and userid=0 order by dicorder asc";
-            _Dic_List = _Callano_DbContext.Dic.FetchList(sql);
+            List<Dic> _Dic_List = _Callano_DbContext.Dic.FetchList(sql);
 
             foreach (var dic in _Dic_List)
             {

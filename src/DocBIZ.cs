@@ -21,9 +21,8 @@ namespace Business
         /// <returns></returns>
         public Model.Affix GetAffix(string fileid)
         {
-            Affix affix = new Affix();
             int id = Convert.ToInt32(fileid);
-            affix = _Callano_DbContext.Affix.Fetch(id);
+            Affix affix = _Callano_DbContext.Affix.Fetch(id);
             if (affix != null)
             {
                 if (affix.USERID != Futil.ConvertExt.ToInt(SessionBIZ.FetchCurrUser().ID))
@@ -68,7 +67,7 @@ namespace Business
             string type = context.Request["TYPE"];
 
             string id = context.Request["ID"];
-            Doc doc = new Doc();
+            Doc doc;
             try
             {
                 result.Reserve = "0";

@@ -658,7 +658,7 @@ namespace Business
                         }
                         DateTime _TIME = new DateTime(Convert.ToInt32(YEAR), Convert.ToInt32(MONTH), Convert.ToInt32(DAY));
                         int _DAY = _TIME.Day;
-                        int _WEEKDAY = BaseHelper.CaculateWeekDayINT(_TIME); ;
+                        int _WEEKDAY = BaseHelper.CaculateWeekDayINT(_TIME);
                         pager.WhereClause += "(istxwithday(ISTX,TXTYPE,TXREP,STR_TO_DATE(DATE_FORMAT(TXTIME,'%Y-%m-%d'),'%Y-%m-%d'),STR_TO_DATE(DATE_FORMAT(TXENDTIME,'%Y-%m-%d'),'%Y-%m-%d'),WHENTIME,STR_TO_DATE('" + _TIME.ToString("yyyy-MM-dd") + "', '%Y-%m-%d')," + _DAY + "," + _WEEKDAY + ") OR ";
                         String time = new DateTime(Convert.ToInt32(YEAR), Convert.ToInt32(MONTH), Convert.ToInt32(DAY)).ToDateString("yyyy-MM-dd");
                         pager.WhereClause += "(ISTX=0 or ISTX is null) and DATE_FORMAT(WHENTIME,'%Y-%m-%d')='" + time + "')";

@@ -2,7 +2,6 @@ using Model;
 using System;
 using System.Collections.Concurrent;
 using System.Web;
-using DateTime = System.DateTime;
 namespace Business
 {
     /// <summary>

@@ -504,7 +504,7 @@ namespace Business
                 }
                 result.Success = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 result.Success = false;
                 result.ErrorString = "错误！00";
@@ -578,7 +578,7 @@ namespace Business
                 }
                 result.Success = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 result.Success = false;
                 result.ErrorString = "错误！00";
@@ -852,7 +852,7 @@ namespace Business
                 }
                 result.Success = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 result.Success = false;
                 result.ErrorString = "确认失败！10";

@@ -55,7 +55,7 @@ namespace Business
                     result.ErrorString = "缺少参数！";
                     return result;
                 }
-                Plan plan = new Plan();
+                Plan plan;
                 if (!string.IsNullOrEmpty(id))
                 {
                     int iid = ConvertHelper.stringToInt(id);
@@ -335,44 +335,43 @@ namespace Business
 
         private PlanCount FetchCount(string where, NHashtable hashtable)
         {
-            PlanCount result = new PlanCount();
             if (string.IsNullOrEmpty(where))
             {
                 where = " 1<>1 ";
             }
-            var str1 = " select 0 as TodayTodoCount,sum(t.plan_count) as RecordCount,";
-            str1 += "sum(case when t.planstatus=1 then t.plan_count else 0 end) as NoStartCount,";
-            str1 += "sum(case when t.planstatus=2 then t.plan_count else 0 end) as GoingCount,";
-            str1 += "sum(case when t.planstatus=3 then t.plan_count else 0 end) as DoneCount";
-            str1 += " from ";
-            str1 += "(SELECT PLANSTATUS as planstatus, COUNT(1) AS plan_count FROM Plan where "+where+" GROUP BY planstatus) t";
+            var sql = " select 0 as TodayTodoCount,sum(t.plan_count) as RecordCount,";
+            sql += "sum(case when t.planstatus=1 then t.plan_count else 0 end) as NoStartCount,";
+            sql += "sum(case when t.planstatus=2 then t.plan_count else 0 end) as GoingCount,";
+            sql += "sum(case when t.planstatus=3 then t.plan_count else 0 end) as DoneCount";
+            sql += " from ";
+            sql += "(SELECT PLANSTATUS as planstatus, COUNT(1) AS plan_count FROM Plan where "+where+" GROUP BY planstatus) t";
 
-            var result2 = _Callano_DbContext.FetchDbLogic<PlanCount>().Fetch(str1, hashtable);
+            var result = _Callano_DbContext.FetchDbLogic<PlanCount>().Fetch(sql, hashtable);
 
             var whereT = where;
             whereT += " and " + BuildTodoWhere(DateTime.Now.ToString("yyyy-MM-dd"));
-            result2.TodayTodoCount = _Callano_DbContext.FetchBaseDbLogic().FetchCount("select count(1) from plan where " + whereT,hashtable);
+            result.TodayTodoCount = _Callano_DbContext.FetchBaseDbLogic().FetchCount("select count(1) from plan where " + whereT,hashtable);
 
-            return result2;
+            return result;
         }
 
         private string BuildTodoWhere(String dateStr)
         {
-            var str1 = "(STARTTIME is not null and ENDTIME is not null";
-            str1 += " and ";
-            str1 += "STR_TO_DATE(DATE_FORMAT(STARTTIME,'%Y-%m-%d'),'%Y-%m-%d')<=STR_TO_DATE('" + dateStr + "','%Y-%m-%d')";
-            str1 += " and ";
-            str1 += "STR_TO_DATE(DATE_FORMAT(ENDTIME,'%Y-%m-%d'),'%Y-%m-%d')>=STR_TO_DATE('" + dateStr + "','%Y-%m-%d')";
-            str1 += " or ";
-            str1 += "STARTTIME is not null and ENDTIME is null";
-            str1 += " and ";
-            str1 += "STR_TO_DATE(DATE_FORMAT(STARTTIME,'%Y-%m-%d'),'%Y-%m-%d')<=STR_TO_DATE('" + dateStr + "','%Y-%m-%d')";
-            str1 += " or ";
-            str1 += "STARTTIME is null and ENDTIME is not null";
-            str1 += " and ";
-            str1 += "STR_TO_DATE(DATE_FORMAT(ENDTIME,'%Y-%m-%d'),'%Y-%m-%d')>=STR_TO_DATE('" + dateStr + "','%Y-%m-%d')";
-            str1 += ")";
-            return str1;
+            var where = "(STARTTIME is not null and ENDTIME is not null";
+            where += " and ";
+            where += "STR_TO_DATE(DATE_FORMAT(STARTTIME,'%Y-%m-%d'),'%Y-%m-%d')<=STR_TO_DATE('" + dateStr + "','%Y-%m-%d')";
+            where += " and ";
+            where += "STR_TO_DATE(DATE_FORMAT(ENDTIME,'%Y-%m-%d'),'%Y-%m-%d')>=STR_TO_DATE('" + dateStr + "','%Y-%m-%d')";
+            where += " or ";
+            where += "STARTTIME is not null and ENDTIME is null";
+            where += " and ";
+            where += "STR_TO_DATE(DATE_FORMAT(STARTTIME,'%Y-%m-%d'),'%Y-%m-%d')<=STR_TO_DATE('" + dateStr + "','%Y-%m-%d')";
+            where += " or ";
+            where += "STARTTIME is null and ENDTIME is not null";
+            where += " and ";
+            where += "STR_TO_DATE(DATE_FORMAT(ENDTIME,'%Y-%m-%d'),'%Y-%m-%d')>=STR_TO_DATE('" + dateStr + "','%Y-%m-%d')";
+            where += ")";
+            return where;
         }
 
         /// <summary>
@@ -693,10 +692,10 @@ namespace Business
 
         public void UploadPlanOKHND(HttpContext context)
         {
-            var fIleURL = _DocBIZ.UploadOK(context);
-            if (!string.IsNullOrEmpty(fIleURL.url))
+            var fileURL = _DocBIZ.UploadOK(context);
+            if (!string.IsNullOrEmpty(fileURL.url))
             {
-                HttpHelper.ResponseJsonWrite(JsonHelper.SerializeObject(ImportPlan(context, fIleURL)));
+                HttpHelper.ResponseJsonWrite(JsonHelper.SerializeObject(ImportPlan(context, fileURL)));
             }
         }
 
@@ -1112,13 +1111,13 @@ namespace Business
                         }
                     }
                 }
-                foreach (var moreplann in morePlans)
+                foreach (var parentPlan in morePlans)
                 {
                     todostr += todayTaskIndex + ".";
-                    todostr += moreplann.PLANNAME + "\n";
+                    todostr += parentPlan.PLANNAME + "\n";
                     todayTaskIndex++;
                     var moreTaskIndex = 1;
-                    foreach (var m in todayTasks.Where(p => p.PID == moreplann.ID.ToInt()))
+                    foreach (var m in todayTasks.Where(p => p.PID == parentPlan.ID.ToInt()))
                     {
                         todostr += moreTaskIndex + ")";
                         todostr += m.PLANNAME + "\n";

@@ -92,7 +92,6 @@ namespace Business
         {
             string nologin = context.Request["NOLOGIN"];//是否保持登录
             Result result = new Result();
-            ExecuteResult excresult = new ExecuteResult();
             Users checkuser = new Users();
             checkuser.EMAIL = user.LOGINNAME;
             user.PASSWORD = FormsAuthentication.HashPasswordForStoringInConfigFile(user.PASSWORD, "MD5");
@@ -120,7 +119,7 @@ namespace Business
             }
             string sessiontoken = Guid.NewGuid().ToString().ToUpper();
             user.TOKEN = sessiontoken;
-            excresult = _Callano_DbContext.Users.Update(user);
+            ExecuteResult excresult = _Callano_DbContext.Users.Update(user);
             if (!excresult.Success)
             {
                 result.Success = false;
@@ -181,18 +180,16 @@ namespace Business
 
         public Result RegisterHND(Users user, string pwd2)
         {                       
-            Result result = new Result();
-            result = RegisterTest(user, pwd2);            
+            Result result = RegisterTest(user, pwd2);            
             if (!result.Success)
                 return result;
-            ExecuteResult excresult = new ExecuteResult();
             user.USERGUID = Guid.NewGuid().ToString();
             user.PASSWORD = FormsAuthentication.HashPasswordForStoringInConfigFile(user.PASSWORD, "MD5");
             user.ISACTIVE = 1;
             user.DIYCODE = "01000010100010010001010010000000000001000111000110000101000001010000";
             user.ADDTIME = DateTime.Now;
             user.EDITTIME = DateTime.Now;
-            excresult = _Callano_DbContext.Users.Insert(user);
+            ExecuteResult excresult = _Callano_DbContext.Users.Insert(user);
             if (excresult.Success)
             {
                 user.ID = excresult.ID;
@@ -347,14 +344,11 @@ namespace Business
 
         public Result FeedbackHND(HttpContext context, Suggestion suggestion)
         {
-            Result result = new Result();
-            result = FeedbackTest(suggestion);
+            Result result = FeedbackTest(suggestion);
             if (!result.Success)
                 return result;
-            ExecuteResult excresult = new ExecuteResult();
-            
             suggestion.ADDTIME = DateTime.Now;
-            excresult = _Callano_DbContext.Suggestion.Insert(suggestion);
+            ExecuteResult excresult = _Callano_DbContext.Suggestion.Insert(suggestion);
             result.Success = excresult.Success;
             result.ErrorString = excresult.ResultString;
             return result;
@@ -407,8 +401,7 @@ namespace Business
         }
         public Result Send_Updatepwd_CheckemailHND(HttpContext context, Users user)
         {
-            Result result = new Result();
-            result = ForgotPwdTest(user);
+            Result result = ForgotPwdTest(user);
             if (!result.Success)
                 return result;
             byte[] randombytes = new byte[4];
@@ -503,16 +496,14 @@ namespace Business
 
         public Result ChangePwdHND(HttpContext context, Users user, string pwd2)
         {
-            Result result = new Result();
-            result = ChangePwdTest(user, pwd2);
+            Result result = ChangePwdTest(user, pwd2);
             if (!result.Success)
                 return result;
-            ExecuteResult excresult = new ExecuteResult();
             user.PASSWORD = FormsAuthentication.HashPasswordForStoringInConfigFile(user.PASSWORD, "MD5");
             user.EMAILTESTCODE = "";
             user.EMAILTESTTIME = DateTime.MinValue;
             user.EDITTIME = DateTime.Now;
-            excresult = _Callano_DbContext.Users.Update(user);
+            ExecuteResult excresult = _Callano_DbContext.Users.Update(user);
             result.Success = excresult.Success;
             result.ErrorString = excresult.ResultString;
 
