@@ -22,18 +22,10 @@ namespace Futil
         public int PageSize { get; set; }
     }
 
-    public class Result<T1, T2>
+    public class Result<T1, T2> : Result<T1>
     {
-        public List<T1> Data { get; set; }
         public T2 OBJ2 { get; set; }
         public List<string> Data2 { get; set; }
-        public bool Success { get; set; }
-        public string ErrorString { get; set; }
-        public string MSG { get; set; }
-        public string OBJ { get; set; }
-        public string Reserve { get; set; }
-        public int Total { get; set; }
-        public int PageSize { get; set; }
     }
 
     public class ExecuteResult
